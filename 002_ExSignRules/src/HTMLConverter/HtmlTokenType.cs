@@ -1,0 +1,18 @@
+using System.Windows;
+
+namespace HTMLConverter
+{
+    internal enum HtmlTokenType
+    {
+        OpeningTagStart,
+        ClosingTagStart,
+        TagEnd,
+        EmptyTagEnd,
+        EqualSign,
+        Name,
+        Atom,
+        Text,
+        Comment,
+        EOF
+    }
+}
