@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace ExSignRules
+namespace ExSignLib
 {
     public class Mail
     {
