@@ -105,12 +105,11 @@ namespace ExSignTransportAgent
                         return;
                     }
                     Stream sourceStream = MessageBody.GetContentReadStream();
-                    // The content stream is read as UTF-16 with byte-order-mark detection, not
-                    // with the body's own charset in Encoding; a BOM at the start overrides the
-                    // UTF-16 default.
-                    StreamReader reader = new StreamReader(sourceStream, System.Text.Encoding.Unicode, true);
+                    // The content stream is read in the body's own charset; a BOM at the start
+                    // overrides it.
+                    StreamReader reader = new StreamReader(sourceStream, Encoding, true);
                     // The write stream is opened before the read stream is used up, and the
-                    // rebuilt body is written to it in UTF-16 before the converter runs, so the
+                    // rebuilt body is written to it in the same charset before the converter runs, so the
                     // converter's output is appended after those bytes on the same stream.
                     Stream destinationStream = MessageBody.GetContentWriteStream(CharsetName);
                     string bodys = string.Empty;
@@ -237,9 +236,9 @@ namespace ExSignTransportAgent
                     }
 
                     // This allocation is replaced on the next line, because GetBytes returns its
-                    // own array; for UTF-16 the real length is twice bodys.Length.
+                    // own array.
                     byte[] bName = new byte[bodys.Length];
-                    bName = System.Text.Encoding.Unicode.GetBytes(bodys);
+                    bName = Encoding.GetBytes(bodys);
 
                     destinationStream.Write(bName, 0, bName.Length);
 

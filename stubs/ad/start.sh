@@ -13,6 +13,7 @@ slapadd -f "$data/slapd.conf" -l "$here/seed.ldif"
 slapd -d 0 -f "$data/slapd.conf" -h "ldap://127.0.0.1:$port/" > "$data/slapd.log" 2>&1 &
 echo $! > "$data/slapd.pid"
 for i in $(seq 50); do
+    kill -0 "$(cat "$data/slapd.pid")" 2>/dev/null || break
     ldapsearch -x -H "ldap://127.0.0.1:$port/" -b dc=example,dc=com -s base >/dev/null 2>&1 && exit 0
     sleep 0.2
 done
