@@ -15,17 +15,17 @@ namespace ExSignSetup
     {
         public static int Main(string[] args)
         {
-            if (args.Length != 7)
+            if (args.Length != 7 && args.Length != 8)
             {
-                Console.WriteLine("Usage: ExSignSetup.exe <install folder> <domain> <username> <password> <EWS server> <admin username> <admin password>");
+                Console.WriteLine("Usage: ExSignSetup.exe <install folder> <domain> <username> <password> <EWS server> <admin username> <admin password> [update Sent Items: 0|1]");
                 return 1;
             }
-            Install(args[0], args[1], args[2], args[3], args[4], args[5], args[6]);
+            Install(args[0], args[1], args[2], args[3], args[4], args[5], args[6], args.Length == 8 && args[7] == "1");
             Console.WriteLine("Installed in " + Path.GetFullPath(args[0]));
             return 0;
         }
 
-        public static void Install(string folder, string domain, string username, string password, string ews, string adminUsername, string adminPassword)
+        public static void Install(string folder, string domain, string username, string password, string ews, string adminUsername, string adminPassword, bool sentItemsEnabled = false)
         {
             string installPath = Path.GetFullPath(folder);
             foreach (string sub in new[] { "Temp", "Logs", "Templates" })
@@ -48,7 +48,7 @@ namespace ExSignSetup
                 key.SetValue("EWS", ews);
                 key.SetValue("AdminUsername", adminUsername);
                 key.SetValue("AdminPassword", CryptoHelper.Encrypt(adminPassword, adminUsername));
-                key.SetValue("SentItemsEnabled", 0, RegistryValueKind.DWord);
+                key.SetValue("SentItemsEnabled", sentItemsEnabled ? 1 : 0, RegistryValueKind.DWord);
                 key.SetValue("SentItemsCopy", 0, RegistryValueKind.DWord);
                 key.SetValue("SentItemsMailboxes", 0, RegistryValueKind.DWord);
             }

@@ -7,7 +7,7 @@ using System.Security.Permissions;
 using System.Windows;
 using ExSignRules.Classes;
 using ExSignLib;
-using HCAdminLib;
+using ElvoTra;
 using log4net;
 using log4net.Appender;
 using log4net.Layout;

@@ -233,7 +233,7 @@ namespace ExSignService
                     }
                     try
                     {
-                        HCAdminLib.Licensing licensing = (HCAdminLib.Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("A5EF13B3-FE8D-4D37-A495-DFF3915C4416")));
+                        ElvoTra.Licensing licensing = (ElvoTra.Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("A5EF13B3-FE8D-4D37-A495-DFF3915C4416")));
                         Convert.ToBoolean(licensing.SetLicenseKey(oRegVal.GUID, String.Format("{0}:{1}", myHostName, myLocalIP), "Demo", ""));
                     }
                     catch (Exception)
