@@ -8,7 +8,7 @@ namespace ExSignSetup
 {
     /// <summary>
     /// The installer's part: makes the install folder (rules.db and audit.db from the shipped
-    /// schema, Temp, Logs, Templates) and writes the values of HKLM\SOFTWARE\ExSign that the
+    /// schema, Temp, Logs, the signature templates) and writes the values of HKLM\SOFTWARE\ExSign that the
     /// admin program, the transport agent and the service read.
     /// </summary>
     public static class Setup
@@ -31,6 +31,16 @@ namespace ExSignSetup
             foreach (string sub in new[] { "Temp", "Logs", "Templates" })
             {
                 Directory.CreateDirectory(Path.Combine(installPath, sub));
+            }
+            string templates = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates");
+            foreach (string file in Directory.GetFiles(templates, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(installPath, "Templates", file.Substring(templates.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                if (!File.Exists(target))
+                {
+                    File.Copy(file, target);
+                }
             }
             CreateDb(Path.Combine(installPath, "rules.db"), "rules.sql");
             CreateDb(Path.Combine(installPath, "audit.db"), "audit.sql");

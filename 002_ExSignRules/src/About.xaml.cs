@@ -120,7 +120,7 @@ following options:
                             lblLicStatus.Text = "Activated";
                             lblLicStatus.Foreground = Brushes.Green;
                             textBox3.IsReadOnly = true;
-                            App.chck_lic = "";
+                            App.LicenseStatus = "";
                             btnSPLA.Visibility = Visibility.Visible;
                         }
                         else
@@ -248,7 +248,7 @@ following options:
                 {
                     LicensingLimitations();
                     (Owner as MainWindow).St_bar_message("Serial key has been activated successfuly.");
-                    App.chck_lic = "";
+                    App.LicenseStatus = "";
                 }
                 else
                 {

@@ -3,7 +3,6 @@ using ExSignRules.Classes;
 using log4net;
 using Microsoft.Exchange.WebServices.Data;
 using Smith.WPF.HtmlEditor;
-using ExKill_Support_Tool;
 using System;
 using System.Data;
 using System.Data.SQLite;

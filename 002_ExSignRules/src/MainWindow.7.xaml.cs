@@ -8,7 +8,6 @@ using Microsoft.Exchange.WebServices.Data;
 using log4net;
 using log4net.Appender;
 using Xceed.Wpf.Toolkit;
-using Xceed.Wpf.Toolkit.Zoombox;
 using System.Windows.Input;
 using Newtonsoft.Json;
 using Microsoft.Win32;

@@ -135,7 +135,7 @@ namespace ExSignRules
             Dashboardfunc();
             // service_startup is set only after the dashboard has been built for the first time.
             service_startup = true;
-            stbar_licensing.Text = App.chck_lic;
+            stbar_licensing.Text = App.LicenseStatus;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
