@@ -80,9 +80,8 @@ namespace ExSignLib
             string column = mail.SignatureType == 0 ? "SigTEXT" : mail.SignatureType == 1 ? "SigHTML" : "SigRTF";
             Lazy<DirectoryUser> sender = new Lazy<DirectoryUser>(() => FindSender(mail.Sender));
 
-            using (SQLiteConnection con = new SQLiteConnection(dbAddress))
+            using (SQLiteConnection con = Open())
             {
-                con.Open();
                 DataTable rules = Query(con, "SELECT tblRuleConditionsId, tblSignatureId, Type, StopProcessing FROM tblRules WHERE IsDeleted IS false AND Enable = 'True' ORDER BY Priority ASC");
                 foreach (DataRow rule in rules.Rows)
                 {
@@ -146,9 +145,8 @@ namespace ExSignLib
         /// </summary>
         public string GetMsgIdDetails(string msgId)
         {
-            using (SQLiteConnection con = new SQLiteConnection(dbAddress))
+            using (SQLiteConnection con = Open())
             {
-                con.Open();
                 DataTable dt = Query(con, "SELECT MsgId, SignatureApplied, DisclaimerApplied, SignatureType, TimeApplied, EmailSender, ImageList FROM tblSentSignature WHERE MsgId = @p0", msgId);
                 if (dt.Rows.Count == 0)
                 {
@@ -175,9 +173,8 @@ namespace ExSignLib
         /// </summary>
         public void UpdateSentMsg(string msgId)
         {
-            using (SQLiteConnection con = new SQLiteConnection(dbAddress))
+            using (SQLiteConnection con = Open())
             {
-                con.Open();
                 Command(con, "UPDATE tblSentSignature SET SentUpdated = 1 WHERE MsgId = @p0", msgId).ExecuteNonQuery();
             }
         }
@@ -189,7 +186,8 @@ namespace ExSignLib
         /// </summary>
         private void LogSentMsg(SQLiteConnection con, Mail mail, SigEx sig)
         {
-            int scope = Convert.ToInt32(ReadKey("SentItemsMailboxes") == "" ? "0" : ReadKey("SentItemsMailboxes"));
+            string mailboxes = ReadKey("SentItemsMailboxes");
+            int scope = mailboxes == "" ? 0 : Convert.ToInt32(mailboxes);
             bool listed = Convert.ToInt32(Command(con, "SELECT COUNT(*) FROM tblSentMailboxes WHERE MailBox = @p0 COLLATE NOCASE", mail.Sender).ExecuteScalar()) > 0;
             bool inScope = scope == 1 ? listed : scope == 2 ? !listed : true;
 
@@ -328,15 +326,17 @@ namespace ExSignLib
         {
             return imgSrc.Replace(html, m =>
             {
-                string src = m.Groups[3].Value;
-                string path = src.StartsWith("file:", StringComparison.OrdinalIgnoreCase)
-                    ? Uri.UnescapeDataString(Regex.Replace(src, "^file:/*", "", RegexOptions.IgnoreCase))
-                    : src;
-                if (src.StartsWith("file:", StringComparison.OrdinalIgnoreCase) && !File.Exists(path))
+                string path = m.Groups[3].Value;
+                if (path.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
                 {
-                    path = "/" + path;
+                    // "file:///C:/x" leaves "C:/x"; "file:///tmp/x" leaves "tmp/x", rooted again here.
+                    path = Uri.UnescapeDataString(Regex.Replace(path, "^file:/*", "", RegexOptions.IgnoreCase));
+                    if (!File.Exists(path))
+                    {
+                        path = "/" + path;
+                    }
                 }
-                if (Regex.IsMatch(src, "^(cid|data|https?):", RegexOptions.IgnoreCase) || !File.Exists(path))
+                if (!File.Exists(path))
                 {
                     return m.Value;
                 }
@@ -405,11 +405,17 @@ namespace ExSignLib
 
         private List<string> Column(string sql, params object[] values)
         {
-            using (SQLiteConnection con = new SQLiteConnection(dbAddress))
+            using (SQLiteConnection con = Open())
             {
-                con.Open();
                 return Query(con, sql, values).Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToList();
             }
+        }
+
+        private SQLiteConnection Open()
+        {
+            SQLiteConnection con = new SQLiteConnection(dbAddress);
+            con.Open();
+            return con;
         }
 
         private static DataTable Query(SQLiteConnection con, string sql, params object[] values)

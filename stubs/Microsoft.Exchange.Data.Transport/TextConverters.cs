@@ -35,10 +35,19 @@ namespace Microsoft.Exchange.Data.TextConverters
 
         internal abstract string Transform(string input);
 
+        internal string TransformStream(Stream sourceStream)
+        {
+            return Transform(new StreamReader(sourceStream, ReadEncoding, false).ReadToEnd());
+        }
+
+        internal byte[] Encode(string text)
+        {
+            return WriteEncoding.GetBytes(text);
+        }
+
         public void Convert(Stream sourceStream, Stream destinationStream)
         {
-            string input = new StreamReader(sourceStream, ReadEncoding, false).ReadToEnd();
-            byte[] output = WriteEncoding.GetBytes(Transform(input));
+            byte[] output = Encode(TransformStream(sourceStream));
             destinationStream.Write(output, 0, output.Length);
         }
     }
@@ -160,12 +169,12 @@ namespace Microsoft.Exchange.Data.TextConverters
     public class ConverterStream : MemoryStream
     {
         public ConverterStream(Stream sourceStream, TextConverter converter, ConverterStreamAccess access)
-            : base(converter.WriteEncoding.GetBytes(converter.Transform(new StreamReader(sourceStream, converter.ReadEncoding, false).ReadToEnd())), false)
+            : base(converter.Encode(converter.TransformStream(sourceStream)), false)
         {
         }
 
         public ConverterStream(TextReader sourceReader, TextConverter converter)
-            : base(converter.WriteEncoding.GetBytes(converter.Transform(sourceReader.ReadToEnd())), false)
+            : base(converter.Encode(converter.Transform(sourceReader.ReadToEnd())), false)
         {
         }
     }
@@ -176,7 +185,7 @@ namespace Microsoft.Exchange.Data.TextConverters
     public class ConverterReader : StringReader
     {
         public ConverterReader(Stream sourceStream, TextConverter converter)
-            : base(converter.Transform(new StreamReader(sourceStream, converter.ReadEncoding, false).ReadToEnd()))
+            : base(converter.TransformStream(sourceStream))
         {
         }
 

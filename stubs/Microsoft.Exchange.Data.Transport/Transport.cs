@@ -30,6 +30,25 @@ namespace Microsoft.Exchange.Data.Transport
     }
 
     /// <summary>
+    /// The content of a body, an attachment or a MIME part: read streams see the current bytes,
+    /// and a write stream replaces them when it is closed.
+    /// </summary>
+    internal class Content
+    {
+        private byte[] bytes = new byte[0];
+
+        public Stream Read()
+        {
+            return new MemoryStream(bytes, false);
+        }
+
+        public Stream Write()
+        {
+            return new ContentWriteStream(written => bytes = written);
+        }
+    }
+
+    /// <summary>
     /// A write stream that hands its bytes to its owner when it is closed.
     /// </summary>
     internal class ContentWriteStream : MemoryStream
@@ -163,7 +182,7 @@ namespace Microsoft.Exchange.Data.Transport.Email
 
     public class Body
     {
-        private byte[] content = new byte[0];
+        private readonly Content content = new Content();
 
         internal Body(BodyFormat format, string charsetName)
         {
@@ -182,12 +201,12 @@ namespace Microsoft.Exchange.Data.Transport.Email
 
         public Stream GetContentReadStream()
         {
-            return new MemoryStream(content, false);
+            return content.Read();
         }
 
         public Stream GetContentWriteStream()
         {
-            return new ContentWriteStream(bytes => content = bytes);
+            return content.Write();
         }
 
         public Stream GetContentWriteStream(string charsetName)
@@ -229,7 +248,7 @@ namespace Microsoft.Exchange.Data.Transport.Email
 
     public class Attachment
     {
-        private byte[] content = new byte[0];
+        private readonly Content content = new Content();
 
         internal Attachment(string fileName, string contentType, bool tnef)
         {
@@ -249,12 +268,12 @@ namespace Microsoft.Exchange.Data.Transport.Email
 
         public Stream GetContentReadStream()
         {
-            return new MemoryStream(content, false);
+            return content.Read();
         }
 
         public Stream GetContentWriteStream()
         {
-            return new ContentWriteStream(bytes => content = bytes);
+            return content.Write();
         }
     }
 }
@@ -307,7 +326,7 @@ namespace Microsoft.Exchange.Data.Mime
 
     public class MimePart
     {
-        private byte[] content = new byte[0];
+        private readonly Microsoft.Exchange.Data.Transport.Content content = new Microsoft.Exchange.Data.Transport.Content();
 
         public MimePart()
         {
@@ -318,12 +337,12 @@ namespace Microsoft.Exchange.Data.Mime
 
         public Stream GetContentReadStream()
         {
-            return new MemoryStream(content, false);
+            return content.Read();
         }
 
         public Stream GetContentWriteStream(string contentTransferEncoding)
         {
-            return new Microsoft.Exchange.Data.Transport.ContentWriteStream(bytes => content = bytes);
+            return content.Write();
         }
     }
 }

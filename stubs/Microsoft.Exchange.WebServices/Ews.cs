@@ -114,8 +114,12 @@ namespace Microsoft.Exchange.WebServices.Data
             {
                 foreach (string file in Directory.GetFiles(folder, "*.xml").OrderBy(f => f))
                 {
+                    if (results.Items.Count == view.PageSize)
+                    {
+                        break;
+                    }
                     EmailMessage message = EmailMessage.Load(this, file);
-                    if (results.Items.Count < view.PageSize && searchFilter.Matches(message))
+                    if (searchFilter.Matches(message))
                     {
                         results.Items.Add(message);
                     }
