@@ -104,6 +104,7 @@ namespace ExSignService
         private void InitializeComponent()
         {
             ServiceName = "ExSignService";
+            CanPauseAndContinue = true;
         }
     }
 }
