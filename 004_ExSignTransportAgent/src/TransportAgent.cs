@@ -132,10 +132,11 @@ namespace ExSignTransportAgent
                     SigEx.ImageApplied = false;
 
                     bool IsEmailReply = false;
-                    // Only the text branch compares the subject as typed, so "RE: " and "FW: "
-                    // here match only in upper case, while the HTML and RTF branches upper-case
-                    // the subject first. Substring throws on subjects shorter than the prefix; the
-                    // catch turns that into false, and a null subject also ends up false.
+                    // Upper-casing here, as in the HTML and RTF branches, makes the prefix tests
+                    // case-insensitive. Substring throws on subjects shorter than the prefix; the
+                    // catch turns that into false.
+                    Subject = Subject.ToUpper();
+
                     try { IsEmailReply = Subject.Substring(0, 4) == "RE: " ? true : false; } catch (Exception) { IsEmailReply = false; }
 
                     bool IsEmailForward = false;

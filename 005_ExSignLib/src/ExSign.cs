@@ -212,7 +212,9 @@ namespace ExSignLib
                         int to = value.LastIndexOf("To");
                         TimeSpan start = Convert.ToDateTime(value.Substring(from, to - from)).TimeOfDay;
                         TimeSpan end = Convert.ToDateTime(value.Substring(to + 2)).TimeOfDay;
-                        return mail.Timings.TimeOfDay >= start && mail.Timings.TimeOfDay <= end;
+                        TimeSpan now = mail.Timings.TimeOfDay;
+                        // A window whose end is before its start runs over midnight.
+                        return start <= end ? now >= start && now <= end : now >= start || now <= end;
                     }
                     if (op == "Date Range")
                     {

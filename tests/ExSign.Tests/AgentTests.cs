@@ -83,14 +83,15 @@ namespace ExSign.Tests
         }
 
         [Theory]
-        [InlineData("re: Report", "Reply")]
-        [InlineData("FWD: Report", "Forward")]
-        [InlineData("Automatic Reply: away", "Out of Office")]
-        [InlineData("Report", "New Email")]
-        public void SubjectPrefixSetsTheMessageType(string subject, string messageType)
+        [InlineData("re: Report", "Reply", BodyFormat.Html)]
+        [InlineData("Re: Report", "Reply", BodyFormat.Text)]
+        [InlineData("FWD: Report", "Forward", BodyFormat.Html)]
+        [InlineData("Automatic Reply: away", "Out of Office", BodyFormat.Html)]
+        [InlineData("Report", "New Email", BodyFormat.Html)]
+        public void SubjectPrefixSetsTheMessageType(string subject, string messageType, BodyFormat format)
         {
             AddRule("Signature", "SIG", "SIG", 1, true, false, "Message Type", messageType, "");
-            Assert.Contains("SIG", BodyOf(Submit(BodyFormat.Html, "<p>Hi</p>", subject)));
+            Assert.Contains("SIG", BodyOf(Submit(format, "<p>Hi</p>", subject)));
         }
 
         [Fact]

@@ -107,6 +107,8 @@ namespace ExSign.Tests
                 new object[] { "Timings", "Days", "Tuesday,", false },
                 new object[] { "Timings", "Active Hours", "From" + day.AddHours(9) + "To" + day.AddHours(17), true },
                 new object[] { "Timings", "Active Hours", "From" + day.AddHours(11) + "To" + day.AddHours(12), false },
+                new object[] { "Timings", "Active Hours", "From" + day.AddHours(20) + "To" + day.AddHours(11), true },
+                new object[] { "Timings", "Active Hours", "From" + day.AddHours(22) + "To" + day.AddHours(6), false },
                 new object[] { "Timings", "Date Range", day.AddDays(-1) + "," + day + ",", true },
                 new object[] { "Timings", "Date Range", day.AddDays(1) + ",", false },
                 new object[] { "Sender", "Exists in OU", "OU=Sales,DC=example,DC=com", true },
