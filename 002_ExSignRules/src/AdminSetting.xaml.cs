@@ -72,7 +72,7 @@ namespace ExSignRules
                     {
                         PSOperations PSO = new PSOperations(0, @"C:\Program Files\ExSign\Logs");
 
-                        bool PSentry = PSO.GetManagementRoleAssignment("");
+                        bool PSentry = PSO.GetManagementRoleAssignment(user_txtbx.Text);
                         if (!PSentry)
                         {
                             PSentry = PSO.SetManagementRoleAssignment(user_txtbx.Text, "");

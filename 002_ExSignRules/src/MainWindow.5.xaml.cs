@@ -277,7 +277,7 @@ namespace ExSignRules
                     // EWS is reported as connected only if the management role assignment exists.
                     // If it is missing, one assignment is made for the admin username, and only a
                     // successful result counts.
-                    bool flag_role = MyPSocObj.GetManagementRoleAssignment("");
+                    bool flag_role = MyPSocObj.GetManagementRoleAssignment(adminusename);
                     if (!flag_role)
                     {
                         flag_role = MyPSocObj.SetManagementRoleAssignment(adminusename, "");
