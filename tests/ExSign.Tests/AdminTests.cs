@@ -29,5 +29,17 @@ namespace ExSign.Tests
             Assert.Equal("Rule name Sales is imported.", row["Message"]);
             Assert.Equal("alice", row["User"]);
         }
+
+        [Fact]
+        public void SearchFindsRulesByNameAndByCondition()
+        {
+            AddRule("Signature", "SIG", "SIG", 1, true, false, "Sender", "Is", "carol@example.com");
+            AddRule("Signature", "SIG", "SIG", 2, true, false, "Sender", "In Department", "Sales");
+            Sql("UPDATE tblRules SET RuleName = 'Sales' WHERE tblRuleConditionsId = 1");
+            ExSignRules.Classes.database_con.DbAddress = "Data Source=" + Path.Combine(InstallPath, "rules.db");
+
+            DataTable found = ExSignRules.Classes.database_con.Searching("sales");
+            Assert.Equal(new long[] { 1, 2 }, found.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).OrderBy(i => i));
+        }
     }
 }

@@ -162,7 +162,7 @@ log4net.LogManager.GetLogger(typeof(App));
                             }
                             if (contains == false)
                             {
-                                ab2.ImportRow(R2);
+                                ab2.Rows.Add(R2[0]);
                             }
                         }
                         searchingtable = ab2.Copy();
