@@ -71,9 +71,10 @@ namespace ExSignRules
                 prechkd = (CheckBox)sender;
                 prechkd.IsEnabled = false;
 
-                // The list adds a placeholder entry with this caption when there are no rules. Its
-                // Tag holds no real ids, so the method returns before reading any tables.
-                if (val.Content.ToString() == "No record found.")
+                // The list adds a placeholder entry with one of these captions when there are no
+                // rules or no search results. Its Tag holds no real ids, so the method returns
+                // before reading any tables.
+                if (val.Content.ToString() == "No record found." || val.Content.ToString() == "No record found in search.")
                 {
                     new_rule_unchkd = true;
                     no_rule.Visibility = Visibility.Visible;

@@ -145,6 +145,11 @@ namespace ExSignRules
                         {
                             continue;
                         }
+                        // Rows removed with their remove button are dimmed to 0.2 and not saved.
+                        if ((Field.Opacity == 0.2) || (Optn.Opacity == 0.2))
+                        {
+                            continue;
+                        }
                         if (field_sel == "Timings")
                         {
                             if (opt_sel == "Days")

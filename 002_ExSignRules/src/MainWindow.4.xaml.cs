@@ -63,8 +63,8 @@ namespace ExSignRules
                             {
                                 continue;
                             }
-                            // A Timings row is added only for the Days or Active Hours operator.
-                            // Any other operator under Timings adds nothing.
+                            // A Timings row is added for the Days, Active Hours or Date Range
+                            // operator.
                             if (rule == "Timings")
                             {
                                 if (opt == "Days")
@@ -94,6 +94,12 @@ namespace ExSignRules
                                     val = val + "To";
                                     DateTimeUpDown end_time = UIHelper.FindChild<DateTimeUpDown>(cond_canvas, "end_time_" + i.ToString());
                                     val = val + end_time.Value;
+                                    New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                }
+                                else if (opt == "Date Range")
+                                {
+                                    if (val == "")
+                                    { continue; }
                                     New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
                                 }
 
@@ -207,6 +213,12 @@ namespace ExSignRules
                                         val = val + "To";
                                         DateTimeUpDown end_time = UIHelper.FindChild<DateTimeUpDown>(cond_canvas, "end_time_" + i.ToString());
                                         val = val + end_time.Value;
+                                        New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                    }
+                                    else if (opt == "Date Range")
+                                    {
+                                        if (val == "")
+                                        { continue; }
                                         New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
                                     }
 
