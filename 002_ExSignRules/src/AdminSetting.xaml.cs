@@ -115,9 +115,9 @@ namespace ExSignRules
                                 Save_settings.Opacity = 0.2;
                                 (Owner as MainWindow).St_bar_message("Sent Items settings saved successfully.");
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
-
+                                (Owner as MainWindow).St_bar_message(ex.Message);
                             }
                         }
                         else

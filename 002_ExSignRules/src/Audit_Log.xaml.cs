@@ -92,9 +92,10 @@ namespace ExSignRules
                     }
                     catch (Exception)
                     {
-                        // Any failure while opening or reading only sets this text, and the grid
-                        // keeps whatever it showed before.
+                        // Any failure while opening or reading replaces the rows with this text.
                         logconstate = "Connection is closed, Might be an error";
+                        this.log_datagrid.Items.Clear();
+                        this.log_datagrid.Items.Add(new Log_data { Op = logconstate, date = "", user = "" });
                     }
                 }
             }

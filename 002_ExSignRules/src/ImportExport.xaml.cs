@@ -120,6 +120,11 @@ namespace ExSignRules
                 }
             }
 
+            // A missing or empty file gives no tables, and the list stays empty.
+            if (ds.Tables.Count == 0)
+            {
+                return;
+            }
             // Tables[0] is expected to be the Rule table; the row order here matches list
             // positions, and ImportClick relies on that.
             DataTable dt = ds.Tables[0];
@@ -158,8 +163,8 @@ namespace ExSignRules
         private void Rule_list_chkbox_Checked(object sender, RoutedEventArgs e)
         {
             // Both button modes get the same handling; the button is enabled while at least one
-            // item is selected.
-            if (Rules_list.SelectedItems.Count > 0)
+            // item is selected, and never for the placeholder listed when no rule exists.
+            if (Rules_list.SelectedItems.Count > 0 && (Rules_list.SelectedItems[0] as Rule_list).Rule_cond_id != "No rule exists right now.")
             {
                 if (Export.Content.ToString() == "Export")
                 {

@@ -410,8 +410,8 @@ namespace ExSignRules
                     DataTable dt = new DataTable();
                     dt = Classes.database_con.Reading_table(query);
                     int i = 0;
-                    // Unlike the first branch, nothing moves the new-condition button when a rule
-                    // has no conditions. It stays where it was last put.
+                    // As in the first branch, a rule with no conditions gets the new-condition
+                    // button right under the start position.
                     if (dt.Rows.Count > 0)
                     {
                         for (i = 0; i < dt.Rows.Count; i++)
@@ -441,6 +441,10 @@ namespace ExSignRules
                             new_rule_cond.Margin = new Thickness(10, (canvas_top + 35), 0, 0);
 
                         }
+                    }
+                    else
+                    {
+                        new_rule_cond.Margin = new Thickness(10, (canvas_top + 35), 0, 0);
                     }
 
 

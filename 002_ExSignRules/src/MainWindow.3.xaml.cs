@@ -51,9 +51,8 @@ namespace ExSignRules
                 {
                     rule_name_txtbx.BorderBrush = Brushes.Red;
                     rule_name_txtbx.BorderThickness = new Thickness(1, 1, 1, 1);
-                    // A new timer is created and started on every failed attempt, and nothing in
-                    // this method stops it. As a result, the tick keeps resetting the border every
-                    // 3 seconds.
+                    // A new timer is started on every failed attempt; its first tick resets the
+                    // border and stops it.
                     DispatcherTimer dispatcherTimer = new DispatcherTimer();
                     dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
                     dispatcherTimer.Interval = new TimeSpan(0, 0, 3);
@@ -107,6 +106,8 @@ namespace ExSignRules
 
         private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
+            (sender as DispatcherTimer)?.Stop();
+
             rule_name_txtbx.BorderThickness = new Thickness(1, 1, 1, 1);
             Color col = (Color)ColorConverter.ConvertFromString("#FFABADB3");
             SolidColorBrush newColor = new SolidColorBrush(col);

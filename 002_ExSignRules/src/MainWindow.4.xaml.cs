@@ -533,7 +533,14 @@ namespace ExSignRules
             }
             if (fileName != "")
             {
-                SettingsClass settingsClass = JsonConvert.DeserializeObject<SettingsClass>(fileName);
+                SettingsClass settingsClass;
+                try { settingsClass = JsonConvert.DeserializeObject<SettingsClass>(fileName); }
+                catch (JsonException) { settingsClass = null; }
+                if (settingsClass == null)
+                {
+                    St_bar_message("Wrong file format.");
+                    return;
+                }
                 if (settingsClass.domainName != null && settingsClass.username != null && settingsClass.password != null)
                 {
                     DecStr(settingsClass.password, settingsClass.username);
@@ -596,6 +603,7 @@ namespace ExSignRules
                     }
                     catch (Exception ex)
                     {
+                        St_bar_message(ex.Message);
                     }
                     this.Cursor = System.Windows.Input.Cursors.Arrow;
                     this.Cursor = System.Windows.Input.Cursors.Arrow;

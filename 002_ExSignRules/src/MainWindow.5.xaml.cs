@@ -25,11 +25,13 @@ namespace ExSignRules
 {
     public partial class MainWindow : Window
     {
+        private DispatcherTimer chkdispatcherTimer_dashboard;
+
         /// <summary>
         /// Fills every dashboard panel from the rule database and the registry, starts the
-        /// background connectivity check, and starts a 10-second refresh timer. A new timer is
-        /// created on every call, including the calls made after the service Start and Stop
-        /// buttons.
+        /// background connectivity check, and starts a 10-second refresh timer. Each call, including
+        /// the calls after the service Start and Stop buttons, first stops the timer the call before
+        /// started, so one timer refreshes the panels.
         /// </summary>
         private void Dashboardfunc()  // Creating and showing the table with the results
         {
@@ -95,14 +97,14 @@ namespace ExSignRules
             // what to do in the background thread
             bw1.DoWork += new DoWorkEventHandler(bw_Dashboard);
 
-            // Runs bw_Dashboard on a worker thread. It touches no controls and hands its results
-            // back through ReportProgress.
-            bw1.RunWorkerAsync();  // start the background worker
-
             bw1.WorkerReportsProgress = true;
             // ProgressChanged is raised on the thread that started the worker, here the UI thread,
             // so OnProgressChanged may write to controls directly.
             bw1.ProgressChanged += new ProgressChangedEventHandler(OnProgressChanged);
+
+            // Runs bw_Dashboard on a worker thread, once progress reporting and its handler are in
+            // place. It touches no controls and hands its results back through ReportProgress.
+            bw1.RunWorkerAsync();  // start the background worker
 
             //Service panel
             Dashboard_Service_Status.Text = ServiceCheck();
@@ -205,7 +207,8 @@ namespace ExSignRules
             // this method.
             if (Dashboard_grid.Visibility == Visibility.Visible)
             {
-                DispatcherTimer chkdispatcherTimer_dashboard = new System.Windows.Threading.DispatcherTimer();
+                chkdispatcherTimer_dashboard?.Stop();
+                chkdispatcherTimer_dashboard = new System.Windows.Threading.DispatcherTimer();
                 chkdispatcherTimer_dashboard.Tick += new EventHandler(dispatcherTimer_dashboard);
                 // Refreshes the statistics of the highlighted view every 10 seconds.
                 chkdispatcherTimer_dashboard.Interval = new TimeSpan(0, 0, 10);
@@ -329,8 +332,9 @@ namespace ExSignRules
                 {
                     DateTime dt = Convert.ToDateTime(qry_result.Rows[i][4]);
                     DateTime datenow = DateTime.Today;
-                    // Only the month number is compared here.
-                    if (datenow.Month == dt.Month)
+                    // Year and month are compared, so the same month of an earlier year is left
+                    // out.
+                    if (datenow.Year == dt.Year && datenow.Month == dt.Month)
                     {
                         count++;
                     }
@@ -344,7 +348,7 @@ namespace ExSignRules
                 {
                     DateTime dt = Convert.ToDateTime(qry_result_sent_change.Rows[i][4]);
                     DateTime datenow = DateTime.Today;
-                    if (datenow.Month == dt.Month)
+                    if (datenow.Year == dt.Year && datenow.Month == dt.Month)
                     {
                         count++;
                     }
@@ -358,7 +362,7 @@ namespace ExSignRules
                 {
                     DateTime dt = Convert.ToDateTime(qry_result_sentupd.Rows[i][4]);
                     DateTime datenow = DateTime.Today;
-                    if (datenow.Month == dt.Month)
+                    if (datenow.Year == dt.Year && datenow.Month == dt.Month)
                     {
                         count++;
                     }
@@ -375,7 +379,7 @@ namespace ExSignRules
                     for (i = 0; i < qry_result_dist.Rows.Count; i++)
                     {
                         DateTime dt = Convert.ToDateTime(qry_result_dist.Rows[i][4]);
-                        if (DateTime.Today.Month == dt.Month)
+                        if (DateTime.Today.Year == dt.Year && DateTime.Today.Month == dt.Month)
                         {
                             count++;
                             // Column 6 is collected once per distinct text value. With rows from
@@ -401,8 +405,8 @@ namespace ExSignRules
                 {
                     DateTime dt = Convert.ToDateTime(qry_result.Rows[i][4]);
                     DateTime datenow = DateTime.Today;
-                    // Day view: both month and day of month must match today.
-                    if (datenow.Month == dt.Month && datenow.Day == dt.Day)
+                    // Day view: year, month and day of month must match today.
+                    if (datenow.Year == dt.Year && datenow.Month == dt.Month && datenow.Day == dt.Day)
                     {
                         count++;
                     }
@@ -416,7 +420,7 @@ namespace ExSignRules
                 {
                     DateTime dt = Convert.ToDateTime(qry_result_sent_change.Rows[i][4]);
                     DateTime datenow = DateTime.Today;
-                    if (datenow.Month == dt.Month && datenow.Day == dt.Day)
+                    if (datenow.Year == dt.Year && datenow.Month == dt.Month && datenow.Day == dt.Day)
                     {
                         count++;
                     }
@@ -430,7 +434,7 @@ namespace ExSignRules
                 {
                     DateTime dt = Convert.ToDateTime(qry_result_sentupd.Rows[i][4]);
                     DateTime datenow = DateTime.Today;
-                    if (datenow.Month == dt.Month && datenow.Day == dt.Day)
+                    if (datenow.Year == dt.Year && datenow.Month == dt.Month && datenow.Day == dt.Day)
                     {
                         count++;
                     }
@@ -446,7 +450,7 @@ namespace ExSignRules
                     {
                         DateTime dt = Convert.ToDateTime(qry_result_dist.Rows[i][4]);
                         DateTime datenow = DateTime.Today;
-                        if (datenow.Month == dt.Month && datenow.Day == dt.Day)
+                        if (datenow.Year == dt.Year && datenow.Month == dt.Month && datenow.Day == dt.Day)
                         {
                             count++;
                             if (!userlist.Contains(qry_result_dist.Rows[i][6].ToString()))
@@ -561,7 +565,7 @@ namespace ExSignRules
         }
 
         /// <summary>
-        /// Shows counts for rows whose column 4 falls in the current month number, and makes the
+        /// Shows counts for rows whose column 4 falls in this year's current month, and makes the
         /// month view the one the timer refreshes.
         /// </summary>
         private void Dashboard_stats_month_Click(object sender, RoutedEventArgs e)
@@ -576,7 +580,7 @@ namespace ExSignRules
                 // partly updated.
                 DateTime dt = Convert.ToDateTime(qry_result.Rows[i][4]);
                 DateTime datenow = DateTime.Today;
-                if (datenow.Month == dt.Month)
+                if (datenow.Year == dt.Year && datenow.Month == dt.Month)
                 {
                     count++;
                 }
@@ -591,7 +595,7 @@ namespace ExSignRules
             {
                 DateTime dt = Convert.ToDateTime(qry_result_sent_change.Rows[i][4]);
                 DateTime datenow = DateTime.Today;
-                if (datenow.Month == dt.Month)
+                if (datenow.Year == dt.Year && datenow.Month == dt.Month)
                 {
                     count++;
                 }
@@ -606,7 +610,7 @@ namespace ExSignRules
             {
                 DateTime dt = Convert.ToDateTime(qry_result_sentupd.Rows[i][4]);
                 DateTime datenow = DateTime.Today;
-                if (datenow.Month == dt.Month)
+                if (datenow.Year == dt.Year && datenow.Month == dt.Month)
                 {
                     count++;
                 }
@@ -623,7 +627,7 @@ namespace ExSignRules
                 {
                     DateTime dt = Convert.ToDateTime(qry_result_dist.Rows[i][4]);
 
-                    if (DateTime.Today.Month == dt.Month)
+                    if (DateTime.Today.Year == dt.Year && DateTime.Today.Month == dt.Month)
                     {
                         count++;
                         if (!userlist.Contains(qry_result_dist.Rows[i][6].ToString()))
@@ -652,8 +656,8 @@ namespace ExSignRules
         }
 
         /// <summary>
-        /// Shows counts for rows whose column 4 matches today's month and day, and makes the day
-        /// view the one the timer refreshes.
+        /// Shows counts for rows whose column 4 matches today's year, month and day, and makes the
+        /// day view the one the timer refreshes.
         /// </summary>
         private void Dashboard_stats_day_Click(object sender, RoutedEventArgs e)
         {
@@ -665,7 +669,7 @@ namespace ExSignRules
             {
                 DateTime dt = Convert.ToDateTime(qry_result.Rows[i][4]);
                 DateTime datenow = DateTime.Today;
-                if (datenow.Month == dt.Month && datenow.Day == dt.Day)
+                if (datenow.Year == dt.Year && datenow.Month == dt.Month && datenow.Day == dt.Day)
                 {
                     count++;
                 }
@@ -680,7 +684,7 @@ namespace ExSignRules
             {
                 DateTime dt = Convert.ToDateTime(qry_result_sent_change.Rows[i][4]);
                 DateTime datenow = DateTime.Today;
-                if (datenow.Month == dt.Month && datenow.Day == dt.Day)
+                if (datenow.Year == dt.Year && datenow.Month == dt.Month && datenow.Day == dt.Day)
                 {
                     count++;
                 }
@@ -695,7 +699,7 @@ namespace ExSignRules
             {
                 DateTime dt = Convert.ToDateTime(qry_result_sentupd.Rows[i][4]);
                 DateTime datenow = DateTime.Today;
-                if (datenow.Month == dt.Month && datenow.Day == dt.Day)
+                if (datenow.Year == dt.Year && datenow.Month == dt.Month && datenow.Day == dt.Day)
                 {
                     count++;
                 }
@@ -712,7 +716,7 @@ namespace ExSignRules
                 {
                     DateTime dt = Convert.ToDateTime(qry_result_dist.Rows[i][4]);
                     DateTime datenow = DateTime.Today;
-                    if (datenow.Month == dt.Month && datenow.Day == dt.Day)
+                    if (datenow.Year == dt.Year && datenow.Month == dt.Month && datenow.Day == dt.Day)
                     {
                         count++;
                         if (!userlist.Contains(qry_result_dist.Rows[i][6].ToString()))

@@ -597,6 +597,13 @@ namespace ExSignRules
                     // "..." button at left 620.
                     text_fld.Width = 313;
 
+                    // A button left from the other OU operator is removed first, so the row keeps one.
+                    Button old_OU = UIHelper.FindChild<Button>(cond_canvas, "Select_OU" + val);
+                    if (old_OU != null)
+                    {
+                        cond_canvas.Children.Remove(old_OU);
+                    }
+
                     //Create a new Button that opens the "Select Organization Unit" window to select OUs
                     Button btn_OU = new Button();
                     btn_OU.Name = "Select_OU" + val;

@@ -362,7 +362,10 @@ namespace ExSignRules
                         {
                             New_sub_rule_list.RemoveAt(i);
                         }
-                        i++;
+                        else
+                        {
+                            i++;
+                        }
                     }
                 }
 
@@ -403,6 +406,7 @@ namespace ExSignRules
             save_rule.Content = "Save Rule";
             save_rule.Width = 100;
             save_rule.Height = 22;
+            save_rule.Click += new RoutedEventHandler(save_btn_Click);
             cond_canvas.Children.Add(save_rule);
             Canvas.SetLeft(save_rule, 410);
             Canvas.SetTop(save_rule, position);
@@ -458,8 +462,8 @@ namespace ExSignRules
 
             double top = Canvas.GetTop(save_button);
             Button remove_btn = new Button();
-            // The remove button takes its number from number_of_rule, not from this row's number.
-            remove_btn.Name = "Rmv_rule_Btn" + number_of_rule.ToString();
+            // The remove button carries this row's number, so RmvBtn_Click removes this row.
+            remove_btn.Name = "Rmv_rule_Btn" + tag_num_st;
             remove_btn.Content = "Remove Rule";
             remove_btn.Width = 110;
             remove_btn.Height = 22;
@@ -481,6 +485,7 @@ namespace ExSignRules
                 int tag_num = int.Parse(tag_num_st);
                 somethingchanged = true;
                 Save_tab.Opacity = 1;
+                Save_tab.IsHitTestVisible = true;
                 var and_or = UIHelper.FindChild<ComboBox>(cond_canvas, "ANDOR" + tag_num_st);
                 var field = UIHelper.FindChild<ComboBox>(cond_canvas, "Field" + tag_num_st);
                 var option = UIHelper.FindChild<ComboBox>(cond_canvas, "Optn" + tag_num_st);

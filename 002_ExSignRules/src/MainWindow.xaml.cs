@@ -282,8 +282,8 @@ namespace ExSignRules
                         if (myListBoxItem == null)
                         {
                             Rules_list.ScrollIntoView(Rules_list.Items[i1]);
-                            myListBoxItem = (ListBoxItem)(Rules_list.ItemContainerGenerator.ContainerFromItem(Rules_list.Items[i1]));
                             Rules_list.UpdateLayout();
+                            myListBoxItem = (ListBoxItem)(Rules_list.ItemContainerGenerator.ContainerFromItem(Rules_list.Items[i1]));
                         }
                         ContentPresenter myContentPresenter = FindVisualChild<ContentPresenter>(myListBoxItem);
 

@@ -334,8 +334,9 @@ namespace ExSignRules
             {
                 //Get the TreeViewItem associated with the iterated object model
                 TreeViewItem tvi2 = ic.ItemContainerGenerator.ContainerFromItem(i) as TreeViewItem;
-                // tvi2 is null for items whose container has not been generated; the recursive
-                // call then dereferences null.
+                // tvi2 is null for items whose container has not been generated; those are
+                // skipped.
+                if (tvi2 == null) continue;
                 tvi = FindTviFromObjectRecursive(tvi2, o);
                 if (tvi != null) return tvi;
             }

@@ -30,7 +30,7 @@ namespace ExSignRules
       rtfhtmlEditor.hidetoolbar();
     }
 
-    public void RefreshTemplateList()
+    public void RefreshTemplateList(bool rebuilt = false)
     {
       htmlEditor.ContentHtml = "";
       rtfhtmlEditor.ContentHtml = "";
@@ -40,11 +40,11 @@ namespace ExSignRules
 
         DataTable DT = new DataTable();
         DT = database_con.Reading_table("SELECT * FROM tblTemplates");
-        // The table is used as it stands only when its row count equals the number of .html files
-        // under Templates; any other count rebuilds it from disk.
+        // The table is used as it stands when its row count equals the number of .html files
+        // under Templates, or when it was just rebuilt; any other count rebuilds it from disk.
         var foldercountperlist = Directory.GetFiles(intall_path + "/Templates", "*.html", SearchOption.AllDirectories).Length;
 
-        if (DT.Rows.Count == foldercountperlist)
+        if (DT.Rows.Count == foldercountperlist || rebuilt)
         {
           int i = 0;
           if (DT.Rows.Count > 0)
@@ -80,12 +80,12 @@ namespace ExSignRules
 
           for (i = 0; i < HTML_Files.Length; i++)
           {
-            var html_text = File.ReadAllText(HTML_Files[i].ToString());
-            // Pairs each .html file with the .txt file at the same index, which assumes both
-            // searches return files in matching order with one text file per template.
-            var sig_text = File.ReadAllText(Text_files[i].ToString());
             try
             {
+              var html_text = File.ReadAllText(HTML_Files[i].ToString());
+              // Pairs each .html file with the .txt file in its own folder; a template whose text
+              // file is missing is skipped.
+              var sig_text = File.ReadAllText(Array.Find(Text_files, t => Path.GetDirectoryName(t) == Path.GetDirectoryName(HTML_Files[i])));
 
               string foldlistname = HTML_Files[i].ToString();
               // Takes the text between "Templates\" and the last backslash, e.g.
@@ -101,9 +101,9 @@ namespace ExSignRules
             catch (Exception ex) { }
           }
 
-          // Calls itself again so the rebuilt table is read by the branch above; the counts now
-          // match unless a row failed to insert.
-          RefreshTemplateList();
+          // Calls itself again so the rebuilt table is read by the branch above, even when a
+          // template failed to insert.
+          RefreshTemplateList(true);
           return;
         }
 

@@ -79,7 +79,8 @@ namespace ExSignRules
                 msg_type = "New Email";
             }
 
-            DateTime TestingTime = Convert.ToDateTime(timepicker.Value.ToString());
+            // A cleared time picker tests at the current time, the picker's starting value.
+            DateTime TestingTime = Convert.ToDateTime((timepicker.Value ?? DateTime.Now).ToString());
 
             Mail mi = new Mail();
             var strList = new List<string>();

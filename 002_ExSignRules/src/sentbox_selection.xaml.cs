@@ -184,11 +184,13 @@ namespace ExSignRules
                     Classes.database_con.Insert_rule(save_mail);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                // The typed mailbox stays in the box, so the add can be tried again.
+                (Owner as MainWindow).St_bar_message("Unable to add the mailbox: " + ex.Message);
+                return;
             }
-            // The box is cleared and the list reloaded even when the insert failed.
+            // The box is cleared and the list reloaded; a failed insert has shown its own error.
             txtblk_add_mailbox.Text = "";
             Load_list();
         }

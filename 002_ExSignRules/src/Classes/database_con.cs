@@ -70,8 +70,8 @@ log4net.LogManager.GetLogger(typeof(App));
 
 
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    { MessageBox.Show(ex.Message); }
 
                 }
             }
@@ -121,8 +121,9 @@ log4net.LogManager.GetLogger(typeof(App));
                     m = ab.Rows.Count + 1;
                     return m;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show(ex.Message);
                     return 99;
                 }
             }
@@ -171,7 +172,7 @@ log4net.LogManager.GetLogger(typeof(App));
                     foreach (DataRow R1 in abcd.Rows)
                     {
                         bool contains = false;
-                        foreach (DataRow R2 in ab2.Rows)
+                        foreach (DataRow R2 in searchingtable.Rows)
                         {
                             if (object.Equals(R1[0], R2[0]))
                             {
