@@ -105,6 +105,18 @@ namespace ExSign.Tests
         }
 
         [Fact]
+        public void FailedPassDoesNotStopTheNextOne()
+        {
+            PutSentItem("<1@x>");
+            Sql("ALTER TABLE tblSentSignature RENAME TO tblSentSignatureAway");
+            ExSignService.SyncJob job = new ExSignService.SyncJob();
+            job.DoSync(null);
+            Sql("ALTER TABLE tblSentSignatureAway RENAME TO tblSentSignature");
+            job.DoSync(null);
+            Assert.Equal(1L, SentUpdated("<1@x>"));
+        }
+
+        [Fact]
         public void MailNotInSentItemsStaysPending()
         {
             Stamp("<2@x>");

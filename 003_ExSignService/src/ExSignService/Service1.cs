@@ -50,14 +50,14 @@ namespace ExSignService
         }
 
         /// <summary>
-        /// A period of -1 disables repeats, so one more sync still runs after one second.
+        /// A due time and period of -1 stop the timer, so no sync runs while paused.
         /// </summary>
         protected override void OnPause()
         {
             // Stop the timer when the service is paused
             
 
-            stateTimer.Change(1000,-1);
+            stateTimer.Change(-1,-1);
 
         }
 

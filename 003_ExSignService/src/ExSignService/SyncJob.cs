@@ -87,23 +87,32 @@ namespace ExSignService
                 if (bSyncRun)
                 {
                     bSyncRun = false;
-                    ExSign oExSign = new ExSign();
-                    //Get Senders
-                    List<string> oSender = oExSign.GetMsgSenders();
-                    EWSWrapper oEWS = new EWSWrapper(oRegVal.ExchangeAdmin, oRegVal.ExchangeAdminPwd);
-                    for (int i = 0; i < oSender.Count; i++)
+                    // A failure is logged and ends this pass only; the guard is reset either way,
+                    // so the next tick syncs again.
+                    try
                     {
-                        List<string> oAllMsgIds = oExSign.GetMsgIds(oSender[i].ToString());
-                        for (int y = 0; y < oAllMsgIds.Count; y++)
+                        ExSign oExSign = new ExSign();
+                        //Get Senders
+                        List<string> oSender = oExSign.GetMsgSenders();
+                        EWSWrapper oEWS = new EWSWrapper(oRegVal.ExchangeAdmin, oRegVal.ExchangeAdminPwd);
+                        for (int i = 0; i < oSender.Count; i++)
                         {
-                            // Each stored message detail is JSON that maps onto SentMsgData.
-                            SentMsgData oDeserializedProduct = JsonConvert.DeserializeObject<SentMsgData>(oExSign.GetMsgIdDetails(oAllMsgIds[y].ToString()));
-                            bool isUpdateSuccess = oEWS.UpdateSentMsg(oSender[i].ToString(), oDeserializedProduct, oRegVal.EWS, oRegVal.SentItemsCopy, true, Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013_SP1);
-                            if (isUpdateSuccess)
-                            {                                            //Calls for updation
-                                oExSign.UpdateSentMsg(oDeserializedProduct.MsgId);
+                            List<string> oAllMsgIds = oExSign.GetMsgIds(oSender[i].ToString());
+                            for (int y = 0; y < oAllMsgIds.Count; y++)
+                            {
+                                // Each stored message detail is JSON that maps onto SentMsgData.
+                                SentMsgData oDeserializedProduct = JsonConvert.DeserializeObject<SentMsgData>(oExSign.GetMsgIdDetails(oAllMsgIds[y].ToString()));
+                                bool isUpdateSuccess = oEWS.UpdateSentMsg(oSender[i].ToString(), oDeserializedProduct, oRegVal.EWS, oRegVal.SentItemsCopy, true, Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013_SP1);
+                                if (isUpdateSuccess)
+                                {                                            //Calls for updation
+                                    oExSign.UpdateSentMsg(oDeserializedProduct.MsgId);
+                                }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogEvent(ex.Message, EventLogEntryType.Error);
                     }
                     bSyncRun = true;
                 }
