@@ -222,13 +222,15 @@ namespace ExSignTransportAgent
                         {
                             // searchText is used as a regular expression without escaping; the
                             // text search strings hold no metacharacters, but adding one with
-                            // characters such as "." or "(" would change what it matches.
-                            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex(searchText);
+                            // characters such as "." or "(" would change what it matches. It
+                            // ignores case, as the IndexOf search above does.
+                            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex(searchText, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                             // The count of 1 limits insertion to the first match, so a thread with
                             // several quoted parts gets the signature only above the newest one.
-                            // The matched text is written back after the signature, so the
-                            // separator stays in place.
-                            bodys = rgx.Replace(bodys, string.Format("\r\n{0}{1}", SigEx.Signature, searchText), 1);
+                            // The matched text ($0) is written back after the signature, so the
+                            // separator stays in place; a "$" in the signature is doubled so it
+                            // stays literal.
+                            bodys = rgx.Replace(bodys, string.Format("\r\n{0}{1}", SigEx.Signature.Replace("$", "$$"), "$0"), 1);
                         }
                         else
                         {
@@ -304,9 +306,9 @@ namespace ExSignTransportAgent
                         numBytesRead += read;
                         numBytesToRead -= read;
                     }
-                    // The HTML bytes are decoded as UTF-8 whatever CharsetName says, and are
-                    // encoded back as UTF-8 further down.
-                    string bodys = System.Text.Encoding.UTF8.GetString(bytes);
+                    // The HTML bytes are decoded in the body's own charset, and are encoded back
+                    // in it further down.
+                    string bodys = Encoding.GetString(bytes);
                     eSign.Body = bodys;
 
                     ExSignLib.ExSign e = new ExSignLib.ExSign();
@@ -441,11 +443,11 @@ namespace ExSignTransportAgent
 
                         if (Found)
                         {
-                            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex(searchText);
-                            // As in the text branch, searchText is used as an unescaped pattern,
-                            // and the matched marker is written back after the signature
-                            // paragraph.
-                            bodys = rgx.Replace(bodys, string.Format("<br/><p>{0}</p>{1}", SigEx.Signature, searchText), 1);
+                            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex(searchText, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            // As in the text branch, searchText is used as an unescaped pattern
+                            // that ignores case, and the matched marker is written back after the
+                            // signature paragraph.
+                            bodys = rgx.Replace(bodys, string.Format("<br/><p>{0}</p>{1}", SigEx.Signature.Replace("$", "$$"), "$0"), 1);
                         }
                         else
                         {
@@ -453,7 +455,7 @@ namespace ExSignTransportAgent
                         }
                     }
                     byte[] bName = new byte[bodys.Length];
-                    bName = System.Text.Encoding.UTF8.GetBytes(bodys);
+                    bName = Encoding.GetBytes(bodys);
 
                     destinationStream.Write(bName, 0, bName.Length);
 
@@ -684,8 +686,8 @@ namespace ExSignTransportAgent
 
                         if (Found)
                         {
-                            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex(searchText);
-                            bodys = rgx.Replace(bodys, string.Format("<br/><p>{0}</p>{1}", SigEx.Signature, searchText), 1);
+                            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex(searchText, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            bodys = rgx.Replace(bodys, string.Format("<br/><p>{0}</p>{1}", SigEx.Signature.Replace("$", "$$"), "$0"), 1);
                         }
                         else
                         {
@@ -693,14 +695,6 @@ namespace ExSignTransportAgent
                         }
                     }
 
-                    // ReadStream2 chains the original compressed RTF through RTF, then HTML, then
-                    // RTF again; it is later recompressed and written after the new body bytes on
-                    // the same write stream.
-                    ConverterStream ReadStream1 = new ConverterStream(MsgStream, new RtfCompressedToRtf(), ConverterStreamAccess.Read);
-                    RtfToHtml RtfToHtml = new RtfToHtml();
-                    ConverterReader Reader = new ConverterReader(ReadStream1, RtfToHtml);
-                    HtmlToRtf HtmlToRtf = new HtmlToRtf();
-                    ConverterStream ReadStream2 = new ConverterStream(Reader, HtmlToRtf);
                     RtfToRtfCompressed RtfToRtfCompressed = new RtfToRtfCompressed();
                     RtfToRtfCompressed.CompressionMode = RtfCompressionMode.Compressed;
 
@@ -716,21 +710,20 @@ namespace ExSignTransportAgent
                     }
                     ConverterReader SourceReader = new ConverterReader(new StringReader(bodys), HtmlConverter);
                     HtmlToRtf HtmlToRtf2 = new HtmlToRtf();
-                    // The edited HTML, with the disclaimer footer, is converted to RTF and written
-                    // to the body uncompressed.
+                    // The edited HTML, with the disclaimer footer, is converted to RTF, and that
+                    // RTF alone is compressed into the body, the form the body was read in.
                     var ByteArr = ReadFully(new ConverterStream(SourceReader, HtmlToRtf2));
-                    ReadStream.Write(ByteArr, 0, ByteArr.Length);
 
                     try
                     {
-                        RtfToRtfCompressed.Convert(ReadStream2, ReadStream);
+                        RtfToRtfCompressed.Convert(new MemoryStream(ByteArr), ReadStream);
                     }
                     catch (TextConvertersException)
                     {
                     }
 
-                    // MsgStream was only used as the source of ReadStream1; closing it here, and
-                    // again in finally, relies on Close being safe to call more than once.
+                    // Closing MsgStream here, and again in finally, relies on Close being safe to
+                    // call more than once.
                     if (MsgStream != null) MsgStream.Close();
                     ReadStream.Flush();
                     if (ReadStream != null) ReadStream.Close();
@@ -981,8 +974,8 @@ namespace ExSignTransportAgent
 
         /// <summary>
         /// Only "TEXT" and "HTML" are recognised, in any case; any other BodyType returns "". The
-        /// body stream is expected to hold RTF that has already been decompressed, since the
-        /// converters here read plain RTF.
+        /// body stream holds compressed RTF, as in the RTF branch, so it is decompressed before
+        /// the converters read it.
         /// </summary>
         private string GetBody(EmailMessage Message, string BodyType, string CharsetName)
         {
@@ -997,7 +990,7 @@ namespace ExSignTransportAgent
                     RtfToText RtfToText = new RtfToText();
                     RtfToText.OutputEncoding = Encoding;
 
-                    Response = this.ConvertBody(Message.Body.GetContentReadStream(), RtfToText);
+                    Response = this.ConvertBody(new ConverterStream(Message.Body.GetContentReadStream(), new RtfCompressedToRtf(), ConverterStreamAccess.Read), RtfToText);
                     RtfToText = null;
                 }
                 else if (BodyType.ToUpper() == "HTML")
@@ -1005,7 +998,7 @@ namespace ExSignTransportAgent
                     RtfToHtml RtfToHtml = new RtfToHtml();
                     RtfToHtml.OutputEncoding = Encoding;
 
-                    Response = this.ConvertBody(Message.Body.GetContentReadStream(), RtfToHtml);
+                    Response = this.ConvertBody(new ConverterStream(Message.Body.GetContentReadStream(), new RtfCompressedToRtf(), ConverterStreamAccess.Read), RtfToHtml);
                     RtfToHtml = null;
                 }
                 return Response;

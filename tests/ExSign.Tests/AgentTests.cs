@@ -12,17 +12,17 @@ namespace ExSign.Tests
 {
     public class AgentTests : Install
     {
-        private static EmailMessage Submit(BodyFormat format, string body, string subject = "Report")
+        private static EmailMessage Submit(BodyFormat format, string body, string subject = "Report", string charset = "utf-8")
         {
-            EmailMessage message = EmailMessage.Create(format, "utf-8");
+            EmailMessage message = EmailMessage.Create(format, charset);
             message.MessageId = "<" + Guid.NewGuid() + "@example.com>";
             message.From = new EmailRecipient("Alice", "alice@example.com");
             message.To.Add(new EmailRecipient("Bob", "bob@example.com"));
             message.Subject = subject;
             message.Date = new DateTime(2026, 3, 2, 10, 30, 0);
-            using (Stream stream = message.Body.GetContentWriteStream("utf-8"))
+            using (Stream stream = message.Body.GetContentWriteStream(charset))
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(body);
+                byte[] bytes = Encoding.GetEncoding(charset).GetBytes(body);
                 stream.Write(bytes, 0, bytes.Length);
             }
             new ExSignAgentFactory().CreateAgent(new SmtpServer()).RaiseSubmittedMessage(new MailItem(message));
@@ -31,7 +31,7 @@ namespace ExSign.Tests
 
         private static string BodyOf(EmailMessage message)
         {
-            return new StreamReader(message.Body.GetContentReadStream(), Encoding.UTF8).ReadToEnd();
+            return new StreamReader(message.Body.GetContentReadStream(), Encoding.GetEncoding(message.Body.CharsetName)).ReadToEnd();
         }
 
         private string Image(string name, int length)
@@ -44,6 +44,7 @@ namespace ExSign.Tests
         [Theory]
         [InlineData("Hi\r\n-----Original Message-----\r\nold", "Hi\r\nSIG\r\n-----Original Message-----\r\nold\r\n")]
         [InlineData("Hi\nFrom: Bob\n> old", "Hi\r\nSIG\r\nFrom: Bob\r\n> old\r\n")]
+        [InlineData("Hi\nFROM: Bob\n> old", "Hi\r\nSIG\r\nFROM: Bob\r\n> old\r\n")]
         [InlineData("Hi", "Hi\r\n\r\nSIG")]
         public void TextSignatureGoesAboveTheQuotedPartAndTheDisclaimerBelow(string body, string stamped)
         {
@@ -78,8 +79,18 @@ namespace ExSign.Tests
             string rtf = BodyOf(message);
             Assert.StartsWith(@"{\rtf1\ansi\deff0 Hi\par SIG\par ", rtf);
             Assert.True(rtf.IndexOf("Old") < rtf.IndexOf("DISC"));
+            Assert.EndsWith(@"DISC\par }", rtf);
             Assert.Single(message.Attachments);
             Assert.Empty(Directory.GetFiles(Path.Combine(InstallPath, "Temp")));
+        }
+
+        [Theory]
+        [InlineData(BodyFormat.Text, "Grüße\r\n\r\nSIG")]
+        [InlineData(BodyFormat.Html, "Grüße<br/><p>SIG</p>")]
+        public void BodyIsReadAndWrittenInItsOwnCharset(BodyFormat format, string stamped)
+        {
+            AddRule("Signature", "SIG", "SIG", 1);
+            Assert.Equal(stamped, BodyOf(Submit(format, "Grüße", charset: "iso-8859-1")));
         }
 
         [Theory]
