@@ -369,6 +369,7 @@ namespace ExSignLib
                 return null;
             }
 
+            DirectoryUser user = null;
             try
             {
                 using (DirectoryEntry de = new DirectoryEntry(string.Format("LDAP://{0}", domain), username,
@@ -387,7 +388,7 @@ namespace ExSignLib
                         return null;
                     }
 
-                    DirectoryUser user = new DirectoryUser { Dn = StripLdapPrefix(result.Path) };
+                    user = new DirectoryUser { Dn = StripLdapPrefix(result.Path) };
                     for (int i = 0; i < tagMap.GetLength(0); i++)
                     {
                         ResultPropertyValueCollection values = result.Properties[tagMap[i, 1]];
@@ -396,13 +397,14 @@ namespace ExSignLib
                             user.Values[tagMap[i, 1]] = values[0];
                         }
                     }
-                    return user;
                 }
             }
             catch (Exception)
             {
-                return null;
+                // Mono's LDAP client can throw while closing the connection after the search; a
+                // user read before that is kept.
             }
+            return user;
         }
 
         private List<string> Column(string sql, params object[] values)
