@@ -591,18 +591,19 @@ namespace ExSignRules
 
             if (text_fld != null)
             {
+                // The row's OU button is removed first, so switching between the two OU operators
+                // leaves one button, and any other operator leaves none.
+                Button old_OU = UIHelper.FindChild<Button>(cond_canvas, "Select_OU" + val);
+                if (old_OU != null)
+                {
+                    cond_canvas.Children.Remove(old_OU);
+                }
+
                 if (selected_fldvalue == "Exists in OU" || selected_fldvalue == "Not Exists in OU")   //If the operator value is this remove the pre added elements and add button to select OUs
                 {
                     // The value box is narrowed from 340 to 313 to leave room for the 20-wide
                     // "..." button at left 620.
                     text_fld.Width = 313;
-
-                    // A button left from the other OU operator is removed first, so the row keeps one.
-                    Button old_OU = UIHelper.FindChild<Button>(cond_canvas, "Select_OU" + val);
-                    if (old_OU != null)
-                    {
-                        cond_canvas.Children.Remove(old_OU);
-                    }
 
                     //Create a new Button that opens the "Select Organization Unit" window to select OUs
                     Button btn_OU = new Button();
@@ -620,11 +621,6 @@ namespace ExSignRules
                 else
                 {
                     text_fld.Width = 340;
-                    Button btn_OU = UIHelper.FindChild<Button>(cond_canvas, "Select_OU" + val);
-                    if (btn_OU != null)
-                    {
-                        cond_canvas.Children.Remove(btn_OU);
-                    }
                 }
             }
         }
