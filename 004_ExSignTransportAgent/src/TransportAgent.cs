@@ -230,7 +230,7 @@ namespace ExSignTransportAgent
                             // The matched text ($0) is written back after the signature, so the
                             // separator stays in place; a "$" in the signature is doubled so it
                             // stays literal.
-                            bodys = rgx.Replace(bodys, string.Format("\r\n{0}{1}", SigEx.Signature.Replace("$", "$$"), "$0"), 1);
+                            bodys = rgx.Replace(bodys, string.Format("\r\n{0}$0", SigEx.Signature.Replace("$", "$$")), 1);
                         }
                         else
                         {
@@ -447,7 +447,7 @@ namespace ExSignTransportAgent
                             // As in the text branch, searchText is used as an unescaped pattern
                             // that ignores case, and the matched marker is written back after the
                             // signature paragraph.
-                            bodys = rgx.Replace(bodys, string.Format("<br/><p>{0}</p>{1}", SigEx.Signature.Replace("$", "$$"), "$0"), 1);
+                            bodys = rgx.Replace(bodys, string.Format("<br/><p>{0}</p>$0", SigEx.Signature.Replace("$", "$$")), 1);
                         }
                         else
                         {
@@ -687,7 +687,7 @@ namespace ExSignTransportAgent
                         if (Found)
                         {
                             System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex(searchText, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                            bodys = rgx.Replace(bodys, string.Format("<br/><p>{0}</p>{1}", SigEx.Signature.Replace("$", "$$"), "$0"), 1);
+                            bodys = rgx.Replace(bodys, string.Format("<br/><p>{0}</p>$0", SigEx.Signature.Replace("$", "$$")), 1);
                         }
                         else
                         {
