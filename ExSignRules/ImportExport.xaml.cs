@@ -50,11 +50,10 @@ namespace ExSignRules
 
         private void RefreshTable()
         {
-            DataTable dtvalue = new DataTable();
             // Column positions used below depend on the tblRules column order: 0 is the name, 1
             // the signature id, 2 the condition id, 4 the enable flag, 6 the priority and 12 the
             // type.
-            dtvalue = Classes.database_con.Reading_table("SELECT * FROM tblRules where IsDeleted IS false ORDER BY Priority ASC");
+            DataTable dtvalue = Classes.database_con.Reading_table("SELECT * FROM tblRules where IsDeleted IS false ORDER BY Priority ASC");
             int count = 0;
             if (dtvalue.Rows.Count > 0)
             {
@@ -377,8 +376,7 @@ namespace ExSignRules
 
                 xmlWriter.WriteStartElement("Conditions");
                 string query1 = "SELECT * FROM tblRuleConditions where Id = " + p.Rule_cond_id;
-                DataTable dt1 = new DataTable("Conditions");
-                dt1 = Classes.database_con.Reading_table(query1);
+                DataTable dt1 = Classes.database_con.Reading_table(query1);
                 for (int count1 = 0; count1 < dt1.Rows.Count; count1++)
                 {
                     xmlWriter.WriteStartElement("Condition");
@@ -400,8 +398,7 @@ namespace ExSignRules
                 xmlWriter.WriteStartElement("Signature");
 
                 string query2 = "SELECT * FROM tblSignature where Id = " + p.Sig_tb_ID;
-                DataTable dt2 = new DataTable();
-                dt2 = Classes.database_con.Reading_table(query2);
+                DataTable dt2 = Classes.database_con.Reading_table(query2);
 
                 xmlWriter.WriteStartElement("SigRTF");
                 string temp99 = dt2.Rows[0][0].ToString();

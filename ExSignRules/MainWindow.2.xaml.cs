@@ -142,8 +142,7 @@ namespace ExSignRules
                     // A rule is identified by the pair of its condition id and signature id. The
                     // ids are read into the query text as they are.
                     string querys = "SELECT * FROM tblRules where tblRuleConditionsId = " + x.Rule_cond_id + " and tblSignatureId = " + x.Sig_tb_ID;
-                    DataTable dt1 = new DataTable();
-                    dt1 = Classes.database_con.Reading_table(querys);
+                    DataTable dt1 = Classes.database_con.Reading_table(querys);
 
 
                     int ij;
@@ -205,8 +204,7 @@ namespace ExSignRules
 
                     string query = "SELECT * FROM tblRuleConditions where Id = " + x.Rule_cond_id;
                     db_rule_cond_id = x.Rule_cond_id;
-                    DataTable dt = new DataTable();
-                    dt = Classes.database_con.Reading_table(query);
+                    DataTable dt = Classes.database_con.Reading_table(query);
                     int i = 0;
                     if (dt.Rows.Count > 0)
                     {
@@ -259,8 +257,7 @@ namespace ExSignRules
 
                     string query3 = "SELECT * FROM tblSignature where Id = " + x.Sig_tb_ID;
                     db_sig_tbl_id = x.Sig_tb_ID;
-                    DataTable dt2 = new DataTable();
-                    dt2 = Classes.database_con.Reading_table(query3);
+                    DataTable dt2 = Classes.database_con.Reading_table(query3);
                     int k = 0;
                     if (dt2.Rows.Count > 0)
                     {
@@ -356,8 +353,7 @@ namespace ExSignRules
                     sig_tbl_id = x.Sig_tb_ID;
 
                     string querys = "SELECT * FROM tblRules where tblRuleConditionsId = " + x.Rule_cond_id + " and tblSignatureId = " + x.Sig_tb_ID;
-                    DataTable dt1 = new DataTable();
-                    dt1 = Classes.database_con.Reading_table(querys);
+                    DataTable dt1 = Classes.database_con.Reading_table(querys);
 
 
                     int ij;
@@ -407,8 +403,7 @@ namespace ExSignRules
 
                     string query = "SELECT * FROM tblRuleConditions where Id = " + x.Rule_cond_id;
                     db_rule_cond_id = x.Rule_cond_id;
-                    DataTable dt = new DataTable();
-                    dt = Classes.database_con.Reading_table(query);
+                    DataTable dt = Classes.database_con.Reading_table(query);
                     int i = 0;
                     // As in the first branch, a rule with no conditions gets the new-condition
                     // button right under the start position.
@@ -451,8 +446,7 @@ namespace ExSignRules
 
                     string query3 = "SELECT * FROM tblSignature where Id = " + x.Sig_tb_ID;
                     db_sig_tbl_id = x.Sig_tb_ID;
-                    DataTable dt2 = new DataTable();
-                    dt2 = Classes.database_con.Reading_table(query3);
+                    DataTable dt2 = Classes.database_con.Reading_table(query3);
                     int k = 0;
                     if (dt2.Rows.Count > 0)
                     {
@@ -498,8 +492,7 @@ namespace ExSignRules
                 Refreshtable();
             }
 
-            DataTable dt = new DataTable();
-            dt = Classes.database_con.Searching(srch_txtbx.Text);
+            DataTable dt = Classes.database_con.Searching(srch_txtbx.Text);
             if (dt.Rows.Count > 0)
             {
                 // Duplicate rows are removed only when there are rows. A rule matching on more
@@ -543,10 +536,9 @@ namespace ExSignRules
 
             Classes.database_con.ConTest();
 
-            DataTable dt1 = new DataTable();
             // Only rules not marked deleted are listed, lowest Priority first. The Up and Down
             // buttons depend on this order to find neighbouring rules.
-            dt1 = Classes.database_con.Reading_table("SELECT * FROM tblRules where IsDeleted IS false ORDER BY Priority ASC");
+            DataTable dt1 = Classes.database_con.Reading_table("SELECT * FROM tblRules where IsDeleted IS false ORDER BY Priority ASC");
             int j;
             if (dt1.Rows.Count > 0)
             {

@@ -665,8 +665,7 @@ namespace ExSignRules
                 method = 0;
             }
             List<string> sentMailboxs = new List<string>();
-            DataTable dtdel = new DataTable();
-            dtdel = database_con.Reading_table("SELECT * FROM tblSentMailboxes");
+            DataTable dtdel = database_con.Reading_table("SELECT * FROM tblSentMailboxes");
             int j = 0;
             if (dtdel.Rows.Count > 0)
             {

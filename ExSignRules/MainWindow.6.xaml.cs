@@ -29,8 +29,7 @@ namespace ExSignRules
             string sql = "SELECT * FROM tblOperators where Field = '" + (fld_slctd ?? "").Replace("'", "''") + "'";
             DataTable dt = new DataTable();
             dt.Columns.Add("Name", typeof(string));
-            DataTable dt_field = new DataTable();
-            dt_field = Classes.database_con.Reading_table(sql);
+            DataTable dt_field = Classes.database_con.Reading_table(sql);
             // Only the first column of each operator row is copied into a one-column Name table,
             // so DisplayMemberPath and the DataRowView reads below find the text at index 0.
             for (int i = 0; i < dt_field.Rows.Count; i++)
@@ -151,8 +150,7 @@ namespace ExSignRules
             string sql = "SELECT * FROM tblOperators where Field = '" + (fld_slctd ?? "").Replace("'", "''") + "'";
             DataTable dt = new DataTable();
             dt.Columns.Add("Name", typeof(string));
-            DataTable dt_field = new DataTable();
-            dt_field = Classes.database_con.Reading_table(sql);
+            DataTable dt_field = Classes.database_con.Reading_table(sql);
             for (int i = 0; i < dt_field.Rows.Count; i++)
             {
                 string emp = dt_field.Rows[i][0].ToString();
@@ -366,8 +364,7 @@ namespace ExSignRules
                 string sql = "SELECT * FROM tblFields";  //fetching all the fields from the db
                 DataTable dt = new DataTable();
                 dt.Columns.Add("Name", typeof(string));
-                DataTable dt_field = new DataTable();
-                dt_field = Classes.database_con.Reading_table(sql); //function using to make db connection and read a table
+                DataTable dt_field = Classes.database_con.Reading_table(sql); //function using to make db connection and read a table
                 for (int i = 0; i < dt_field.Rows.Count; i++)
                 {
                     string emp = dt_field.Rows[i][0].ToString();
@@ -401,8 +398,7 @@ namespace ExSignRules
             string sql = "SELECT * FROM tblOperators where Field = '" + (fieldvalue ?? "").Replace("'", "''") + "'";     //fetching all the fieldsvalue from the db
             DataTable dt = new DataTable();
             dt.Columns.Add("Name", typeof(string));
-            DataTable dt_field = new DataTable();
-            dt_field = Classes.database_con.Reading_table(sql); //function using to make db connection and read a table
+            DataTable dt_field = Classes.database_con.Reading_table(sql); //function using to make db connection and read a table
             for (int i = 0; i < dt_field.Rows.Count; i++)
             {
                 string emp = dt_field.Rows[i][0].ToString();
@@ -462,8 +458,7 @@ namespace ExSignRules
             string sql = "SELECT * FROM tblOperators where Field = '" + (fieldvalue ?? "").Replace("'", "''") + "'";     //fetching all the fieldsvalue from the db
             DataTable dt = new DataTable();
             dt.Columns.Add("Name", typeof(string));
-            DataTable dt_field = new DataTable();
-            dt_field = Classes.database_con.Reading_table(sql); //function using to make db connection and read a table
+            DataTable dt_field = Classes.database_con.Reading_table(sql); //function using to make db connection and read a table
 
             for (int i = 0; i < dt_field.Rows.Count; i++)
             {

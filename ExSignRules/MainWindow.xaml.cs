@@ -208,11 +208,10 @@ namespace ExSignRules
             // measure main query to fetch all the rules from database
             ExSignRules.Classes.database_con.ConTest();
 
-            DataTable rulename_Dt = new DataTable();
             // The columns below are read by position from SELECT *, so name is 0, signature id 1,
             // condition id 2, enabled flag 4, priority 6 and type 12; reordering the table columns
             // would silently shift every field.
-            rulename_Dt = ExSignRules.Classes.database_con.Reading_table("SELECT * FROM tblRules where IsDeleted IS false ORDER BY Priority ASC");
+            DataTable rulename_Dt = ExSignRules.Classes.database_con.Reading_table("SELECT * FROM tblRules where IsDeleted IS false ORDER BY Priority ASC");
             int i = 0;
 
             if (rulename_Dt.Rows.Count > 0)

@@ -38,8 +38,7 @@ namespace ExSignRules
       try
       {
 
-        DataTable DT = new DataTable();
-        DT = database_con.Reading_table("SELECT * FROM tblTemplates");
+        DataTable DT = database_con.Reading_table("SELECT * FROM tblTemplates");
         // The table is used as it stands when its row count equals the number of .html files
         // under Templates, or when it was just rebuilt; any other count rebuilds it from disk.
         var foldercountperlist = Directory.GetFiles(intall_path + "/Templates", "*.html", SearchOption.AllDirectories).Length;

@@ -30,8 +30,7 @@ namespace ExSignRules
             //Loading previously save value from DB
             ss_qryString = "SELECT * FROM tblRuletest ";
 
-            System.Data.DataTable dt = new System.Data.DataTable();
-            dt = Classes.database_con.Reading_table(ss_qryString);
+            System.Data.DataTable dt = Classes.database_con.Reading_table(ss_qryString);
             // The last row is used, although the save in BtnTest_Click updates only the row with
             // ROWID 1.
             int rtsize = dt.Rows.Count - 1;

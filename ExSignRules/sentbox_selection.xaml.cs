@@ -68,8 +68,7 @@ namespace ExSignRules
                 // Any failure leaves the list empty and unbound, since the exception is swallowed.
                 Mailbox_listbox.ItemsSource = null;
 
-                System.Data.DataTable dt = new System.Data.DataTable();
-                dt = Classes.database_con.Reading_table("SELECT * FROM tblSentMailboxes");           
+                System.Data.DataTable dt = Classes.database_con.Reading_table("SELECT * FROM tblSentMailboxes");           
 
                 int cnt = 0;
 

@@ -46,7 +46,7 @@ namespace ExSignTransportAgent
         {
             EmailMessage Email = eodArgs.MailItem.Message;
             Stream MsgStream = null;
-            Stream ReadStream = null;
+            Stream WriteStream = null;
 
             try
             {
@@ -137,21 +137,21 @@ namespace ExSignTransportAgent
                     // catch turns that into false.
                     Subject = Subject.ToUpper();
 
-                    try { IsEmailReply = Subject.Substring(0, 4) == "RE: " ? true : false; } catch (Exception) { IsEmailReply = false; }
+                    try { IsEmailReply = Subject.Substring(0, 4) == "RE: "; } catch (Exception) { IsEmailReply = false; }
 
                     bool IsEmailForward = false;
-                    try { IsEmailForward = Subject.Substring(0, 4) == "FW: " ? true : false; } catch (Exception) { IsEmailForward = false; }
+                    try { IsEmailForward = Subject.Substring(0, 4) == "FW: "; } catch (Exception) { IsEmailForward = false; }
 
-                    bool IsEmailForward2 = false;
-                    try { IsEmailForward2 = Subject.Substring(0, 5) == "FWD: " ? true : false; } catch (Exception) { IsEmailForward2 = false; }
+                    bool IsEmailFwd = false;
+                    try { IsEmailFwd = Subject.Substring(0, 5) == "FWD: "; } catch (Exception) { IsEmailFwd = false; }
 
                     bool IsOOO = false;
                     // "AUTOMATIC REPLY: " is 17 characters, so any subject shorter than that
                     // throws inside Substring and is treated as not out-of-office.
-                    try { IsOOO = Subject.Substring(0, 17) == "AUTOMATIC REPLY: " ? true : false; } catch (Exception) { IsOOO = false; }
+                    try { IsOOO = Subject.Substring(0, 17) == "AUTOMATIC REPLY: "; } catch (Exception) { IsOOO = false; }
 
 
-                    if (IsEmailReply || IsEmailForward || IsEmailForward2)
+                    if (IsEmailReply || IsEmailForward || IsEmailFwd)
                     {
                         // "FWD: " is five characters, so its four-character start "FWD:" is not
                         // "RE: " and is reported as "Forward"; only a true "RE: " start gives
@@ -238,12 +238,9 @@ namespace ExSignTransportAgent
                         }
                     }
 
-                    // This allocation is replaced on the next line, because GetBytes returns its
-                    // own array.
-                    byte[] bName = new byte[bodys.Length];
-                    bName = Encoding.GetBytes(bodys);
+                    byte[] bodyBytes = Encoding.GetBytes(bodys);
 
-                    destinationStream.Write(bName, 0, bName.Length);
+                    destinationStream.Write(bodyBytes, 0, bodyBytes.Length);
 
                     TextToText textConverter = new TextToText();
                     textConverter.InputEncoding = Encoding;
@@ -323,19 +320,19 @@ namespace ExSignTransportAgent
                     Subject = Subject.ToUpper();
 
                     bool IsEmailReply = false;
-                    try { IsEmailReply = Subject.Substring(0, 4) == "RE: " ? true : false; } catch (Exception) { IsEmailReply = false; }
+                    try { IsEmailReply = Subject.Substring(0, 4) == "RE: "; } catch (Exception) { IsEmailReply = false; }
 
                     bool IsEmailForward = false;
-                    try { IsEmailForward = Subject.Substring(0, 4) == "FW: " ? true : false; } catch (Exception) { IsEmailForward = false; }
+                    try { IsEmailForward = Subject.Substring(0, 4) == "FW: "; } catch (Exception) { IsEmailForward = false; }
 
-                    bool IsEmailForward2 = false;
-                    try { IsEmailForward2 = Subject.Substring(0, 5) == "FWD: " ? true : false; } catch (Exception) { IsEmailForward2 = false; }
+                    bool IsEmailFwd = false;
+                    try { IsEmailFwd = Subject.Substring(0, 5) == "FWD: "; } catch (Exception) { IsEmailFwd = false; }
 
                     bool IsOOO = false;
-                    try { IsOOO = Subject.Substring(0, 17) == "AUTOMATIC REPLY: " ? true : false; } catch (Exception) { IsOOO = false; }
+                    try { IsOOO = Subject.Substring(0, 17) == "AUTOMATIC REPLY: "; } catch (Exception) { IsOOO = false; }
 
 
-                    if (IsEmailReply || IsEmailForward || IsEmailForward2)
+                    if (IsEmailReply || IsEmailForward || IsEmailFwd)
                     {
                         eSign.MessageType = Subject.Substring(0, 4) == "RE: " ? "Reply" : "Forward";
                     }
@@ -454,10 +451,9 @@ namespace ExSignTransportAgent
                             bodys += string.Format("<br/><p>{0}</p>", SigEx.Signature);
                         }
                     }
-                    byte[] bName = new byte[bodys.Length];
-                    bName = Encoding.GetBytes(bodys);
+                    byte[] bodyBytes = Encoding.GetBytes(bodys);
 
-                    destinationStream.Write(bName, 0, bName.Length);
+                    destinationStream.Write(bodyBytes, 0, bodyBytes.Length);
 
                     HtmlToHtml htmlConverter = new HtmlToHtml();
                     htmlConverter.InputEncoding = Encoding;
@@ -560,19 +556,19 @@ namespace ExSignTransportAgent
                     Subject = Subject.ToUpper();
 
                     bool IsEmailReply = false;
-                    try { IsEmailReply = Subject.Substring(0, 4) == "RE: " ? true : false; } catch (Exception) { IsEmailReply = false; }
+                    try { IsEmailReply = Subject.Substring(0, 4) == "RE: "; } catch (Exception) { IsEmailReply = false; }
 
                     bool IsEmailForward = false;
-                    try { IsEmailForward = Subject.Substring(0, 4) == "FW: " ? true : false; } catch (Exception) { IsEmailForward = false; }
+                    try { IsEmailForward = Subject.Substring(0, 4) == "FW: "; } catch (Exception) { IsEmailForward = false; }
 
-                    bool IsEmailForward2 = false;
-                    try { IsEmailForward2 = Subject.Substring(0, 5) == "FWD: " ? true : false; } catch (Exception) { IsEmailForward2 = false; }
+                    bool IsEmailFwd = false;
+                    try { IsEmailFwd = Subject.Substring(0, 5) == "FWD: "; } catch (Exception) { IsEmailFwd = false; }
 
                     bool IsOOO = false;
-                    try { IsOOO = Subject.Substring(0, 17) == "AUTOMATIC REPLY: " ? true : false; } catch (Exception) { IsOOO = false; }
+                    try { IsOOO = Subject.Substring(0, 17) == "AUTOMATIC REPLY: "; } catch (Exception) { IsOOO = false; }
 
 
-                    if (IsEmailReply || IsEmailForward || IsEmailForward2)
+                    if (IsEmailReply || IsEmailForward || IsEmailFwd)
                     {
                         eSign.MessageType = Subject.Substring(0, 4) == "RE: " ? "Reply" : "Forward";
                     }
@@ -698,9 +694,9 @@ namespace ExSignTransportAgent
                     RtfToRtfCompressed RtfToRtfCompressed = new RtfToRtfCompressed();
                     RtfToRtfCompressed.CompressionMode = RtfCompressionMode.Compressed;
 
-                    // The field ReadStream is used here as the body write stream so that the outer
-                    // finally closes it if an exception occurs before it is closed below.
-                    ReadStream = Email.Body.GetContentWriteStream();
+                    // WriteStream is declared before the outer try so that its finally closes it if
+                    // an exception occurs before it is closed below.
+                    WriteStream = Email.Body.GetContentWriteStream();
                     HtmlToHtml HtmlConverter = new HtmlToHtml();
                     HtmlConverter.HeaderFooterFormat = HeaderFooterFormat.Html;
 
@@ -709,14 +705,14 @@ namespace ExSignTransportAgent
                         HtmlConverter.Footer = string.Format("<p>{0}</p>", SigEx.Disclaimer);
                     }
                     ConverterReader SourceReader = new ConverterReader(new StringReader(bodys), HtmlConverter);
-                    HtmlToRtf HtmlToRtf2 = new HtmlToRtf();
+                    HtmlToRtf HtmlToRtf = new HtmlToRtf();
                     // The edited HTML, with the disclaimer footer, is converted to RTF, and that
                     // RTF alone is compressed into the body, the form the body was read in.
-                    var ByteArr = ReadFully(new ConverterStream(SourceReader, HtmlToRtf2));
+                    var ByteArr = ReadFully(new ConverterStream(SourceReader, HtmlToRtf));
 
                     try
                     {
-                        RtfToRtfCompressed.Convert(new MemoryStream(ByteArr), ReadStream);
+                        RtfToRtfCompressed.Convert(new MemoryStream(ByteArr), WriteStream);
                     }
                     catch (TextConvertersException)
                     {
@@ -725,8 +721,8 @@ namespace ExSignTransportAgent
                     // Closing MsgStream here, and again in finally, relies on Close being safe to
                     // call more than once.
                     if (MsgStream != null) MsgStream.Close();
-                    ReadStream.Flush();
-                    if (ReadStream != null) ReadStream.Close();
+                    WriteStream.Flush();
+                    if (WriteStream != null) WriteStream.Close();
 
                     if (SigEx.ImageApplied)
                     {
@@ -782,9 +778,9 @@ namespace ExSignTransportAgent
                 {
                     MsgStream.Close();
                 }
-                if (ReadStream != null)
+                if (WriteStream != null)
                 {
-                    ReadStream.Close();
+                    WriteStream.Close();
                 }
             }
         }
