@@ -97,15 +97,15 @@ namespace ExSignService
                         EWSWrapper oEWS = new EWSWrapper(oRegVal.ExchangeAdmin, oRegVal.ExchangeAdminPwd);
                         for (int i = 0; i < oSender.Count; i++)
                         {
-                            List<string> oAllMsgIds = oExSign.GetMsgIds(oSender[i].ToString());
+                            List<string> oAllMsgIds = oExSign.GetMsgIds(oSender[i]);
                             for (int y = 0; y < oAllMsgIds.Count; y++)
                             {
                                 // Each stored message detail is JSON that maps onto SentMsgData.
-                                SentMsgData oDeserializedProduct = JsonConvert.DeserializeObject<SentMsgData>(oExSign.GetMsgIdDetails(oAllMsgIds[y].ToString()));
-                                bool isUpdateSuccess = oEWS.UpdateSentMsg(oSender[i].ToString(), oDeserializedProduct, oRegVal.EWS, oRegVal.SentItemsCopy, true, Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013_SP1);
+                                SentMsgData oSentMsgData = JsonConvert.DeserializeObject<SentMsgData>(oExSign.GetMsgIdDetails(oAllMsgIds[y]));
+                                bool isUpdateSuccess = oEWS.UpdateSentMsg(oSender[i], oSentMsgData, oRegVal.EWS, oRegVal.SentItemsCopy, true, Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013_SP1);
                                 if (isUpdateSuccess)
                                 {                                            //Calls for updation
-                                    oExSign.UpdateSentMsg(oDeserializedProduct.MsgId);
+                                    oExSign.UpdateSentMsg(oSentMsgData.MsgId);
                                 }
                             }
                         }

@@ -70,7 +70,7 @@ namespace ExSignRules
 namespace ExSignRules.Classes
 {
     /// <summary>
-    /// The same condition under the Classes namespace, where MainWindow.2 names it.
+    /// The same condition under the Classes namespace, where MainWindow.RuleList names it.
     /// </summary>
     public class Rule_data : ExSignRules.Rule_data
     {
