@@ -208,41 +208,36 @@ namespace ExSignRules
                 // row.
                 int c = Rules_list.Items.IndexOf(Rules_list.SelectedItems[index]);
 
-                DataTable dsg = dsglobal.Tables["Rule"];
+                DataTable grule = dsglobal.Tables["Rule"];
                 DataTable gcond = dsglobal.Tables["Condition"];
                 DataTable gsig = dsglobal.Tables["Signature"];
 
                 // A new id is fetched for each rule, and all of that rule's conditions share it.
                 int condid = Classes.database_con.Reading_tbl_id("tblRuleConditionsId", "tblRules");
-                for (int ruleno = 0; ruleno < gcond.Rows.Count; ruleno++)
+                for (int condno = 0; condno < gcond.Rows.Count; condno++)
                 {
                     // Conditions are matched to a rule by the Rule_Id that ReadXml adds for nested
                     // elements: rule 0 gets 0, rule 1 gets 1, and so on.
-                    if (Convert.ToInt16(gcond.Rows[ruleno][3])==c)
+                    if (Convert.ToInt16(gcond.Rows[condno][3])==c)
                     {
                         // Single quotes are doubled because the values are joined into SQL text,
                         // so O'Brien becomes O''Brien.
-                        string field = gcond.Rows[ruleno][0].ToString().Replace("'", "''");
-                        string oprt = gcond.Rows[ruleno][1].ToString().Replace("'", "''");
-                        string value = gcond.Rows[ruleno][2].ToString().Replace("'", "''");
+                        string field = gcond.Rows[condno][0].ToString().Replace("'", "''");
+                        string oprt = gcond.Rows[condno][1].ToString().Replace("'", "''");
+                        string value = gcond.Rows[condno][2].ToString().Replace("'", "''");
                         Classes.database_con.Insert_rule("INSERT INTO tblRuleConditions ( Id, Field, Operator, Value) VALUES (" + condid.ToString() + " , '" + field + "' , '" + oprt + "' , '" + value + "' );");
                     }
                 }
-                int ruleno1;
-                ruleno1 = 0;
                 int sigid = Classes.database_con.Reading_tbl_id("tblSignatureId", "tblRules");
-                for (; ruleno1 < gsig.Rows.Count; ruleno1++)
+                for (int signo = 0; signo < gsig.Rows.Count; signo++)
                 {
-                    if (Convert.ToInt16(gsig.Rows[ruleno1][3]) == c)
+                    if (Convert.ToInt16(gsig.Rows[signo][3]) == c)
                     {
-                        string html = "";
-                        string rtf = "";
-                        string text = "";
-                        html = gsig.Rows[ruleno1][1].ToString();
+                        string html = gsig.Rows[signo][1].ToString();
                         // In the Signature table, column 0 is SigRTF, 1 is SigHTML and 2 is
                         // SigTEXT, the order the export writes them.
-                        rtf = gsig.Rows[ruleno1][0].ToString();
-                        text = gsig.Rows[ruleno1][2].ToString();
+                        string rtf = gsig.Rows[signo][0].ToString();
+                        string text = gsig.Rows[signo][2].ToString();
 
                         if(html != "" && html != null)
                         {                            
@@ -259,26 +254,26 @@ namespace ExSignRules
                         Classes.database_con.Insert_rule("INSERT INTO tblSignature (Id, SigRTF, SigHTML,SigTEXT) VALUES (" + sigid.ToString() + ", '" + rtf + "' , '" + html + "' , '"+text+"');");
                     }
                 }
-                string value3;
+                string enable;
                 // Any value other than "True" is stored as "False".
-                if (dsg.Rows[c][2].ToString() == "True")
+                if (grule.Rows[c][2].ToString() == "True")
                 {
-                    value3 = "True";
+                    enable = "True";
                 }
                 else
                 {
-                    value3 = "False";
+                    enable = "False";
                 }
                 string userName = Environment.UserName.Replace("'", "''");
                 // The condition id is also inserted as the Priority of the new rule.
-                Classes.database_con.Insert_rule("INSERT INTO tblRules ( RuleName, tblSignatureId , tblRuleConditionsId, RuleDesc, Enable, Priority, CreatedBy, ModifiedBy, DateCreated, DateModified, StopProcessing, Type) VALUES ('"+dsg.Rows[c][0].ToString().Replace("'", "''")+"', "+sigid.ToString()+" , "+condid.ToString()+" , '"+dsg.Rows[c][1].ToString().Replace("'", "''")+"', '"+value3+"'  , "+condid.ToString()+" , '"+userName+"', '"+userName+"' , datetime('now','localtime') , datetime('now','localtime'), '"+dsg.Rows[c][3].ToString().Replace("'", "''")+"'  , '"+dsg.Rows[c][4].ToString().Replace("'", "''")+"');");
-                log.Info("Rule name " + dsg.Rows[c][0].ToString() + " is imported.");
+                Classes.database_con.Insert_rule("INSERT INTO tblRules ( RuleName, tblSignatureId , tblRuleConditionsId, RuleDesc, Enable, Priority, CreatedBy, ModifiedBy, DateCreated, DateModified, StopProcessing, Type) VALUES ('"+grule.Rows[c][0].ToString().Replace("'", "''")+"', "+sigid.ToString()+" , "+condid.ToString()+" , '"+grule.Rows[c][1].ToString().Replace("'", "''")+"', '"+enable+"'  , "+condid.ToString()+" , '"+userName+"', '"+userName+"' , datetime('now','localtime') , datetime('now','localtime'), '"+grule.Rows[c][3].ToString().Replace("'", "''")+"'  , '"+grule.Rows[c][4].ToString().Replace("'", "''")+"');");
+                log.Info("Rule name " + grule.Rows[c][0].ToString() + " is imported.");
             }
 
             // Owner must be a MainWindow, or the cast throws after the rows have already been
             // inserted.
-            MainWindow mw_up = (MainWindow)Owner;
-            mw_up.St_bar_message("Rules Imported successfully.");
+            MainWindow mainWindow = (MainWindow)Owner;
+            mainWindow.St_bar_message("Rules Imported successfully.");
             this.Close();
         }
         private void Export_Click(object sender, RoutedEventArgs e)
@@ -335,13 +330,11 @@ namespace ExSignRules
             }
             for (count = 0; count < Rules_list.SelectedItems.Count; count++)
             {
-                Rule_list p = Rules_list.SelectedItems[count] as Rule_list;
-                string query;
-                DataTable dt = new DataTable("Rule"+count.ToString());
+                Rule_list rule = Rules_list.SelectedItems[count] as Rule_list;
                 // The rule is found by the pair of condition id and signature id, and only the
                 // first row it returns is exported.
-                query = "SELECT * FROM tblRules where tblRuleConditionsId = " + p.Rule_cond_id + " and tblSignatureId = " + p.Sig_tb_ID;
-                dt = Classes.database_con.Reading_table(query);
+                string query = "SELECT * FROM tblRules where tblRuleConditionsId = " + rule.Rule_cond_id + " and tblSignatureId = " + rule.Sig_tb_ID;
+                DataTable dt = Classes.database_con.Reading_table(query);
 
                 XmlWriterSettings xmlWriterSettings = new XmlWriterSettings();
                 xmlWriterSettings.Indent = true;
@@ -375,7 +368,7 @@ namespace ExSignRules
                 xmlWriter.WriteEndElement();
 
                 xmlWriter.WriteStartElement("Conditions");
-                string query1 = "SELECT * FROM tblRuleConditions where Id = " + p.Rule_cond_id;
+                string query1 = "SELECT * FROM tblRuleConditions where Id = " + rule.Rule_cond_id;
                 DataTable dt1 = Classes.database_con.Reading_table(query1);
                 for (int count1 = 0; count1 < dt1.Rows.Count; count1++)
                 {
@@ -397,42 +390,42 @@ namespace ExSignRules
 
                 xmlWriter.WriteStartElement("Signature");
 
-                string query2 = "SELECT * FROM tblSignature where Id = " + p.Sig_tb_ID;
+                string query2 = "SELECT * FROM tblSignature where Id = " + rule.Sig_tb_ID;
                 DataTable dt2 = Classes.database_con.Reading_table(query2);
 
                 xmlWriter.WriteStartElement("SigRTF");
-                string temp99 = dt2.Rows[0][0].ToString();
-                if (temp99.Contains("<IMG"))
+                string sigRtf = dt2.Rows[0][0].ToString();
+                if (sigRtf.Contains("<IMG"))
                 {
-                    int pos3 = 0;
-                    while ((pos3 = temp99.IndexOf("<IMG", pos3)) != -1)
+                    int pos = 0;
+                    while ((pos = sigRtf.IndexOf("<IMG", pos)) != -1)
                     {
-                        string tt4 = temp99.Substring(pos3);
-                        int startSub3 = tt4.IndexOf(">");
-                        string tt5 = tt4.Substring(0, (startSub3 + 1));
+                        string imgTail = sigRtf.Substring(pos);
+                        int startSub = imgTail.IndexOf(">");
+                        string imgTag = imgTail.Substring(0, (startSub + 1));
                         // The src value starts two characters after "src", past the = sign and the
                         // opening quote.
-                        int startIndex3 = tt5.IndexOf("src") + "src".Length;
-                        int endIndex3 = (tt5.LastIndexOf("\"")) - 2;
-                        string OriginalImagePath3 = tt5.Substring(startIndex3 + 2, endIndex3 - startIndex3);
-                        string imagefilepath3 = OriginalImagePath3.ToString();
-                        if (imagefilepath3.Contains("file:///"))
+                        int startIndex = imgTag.IndexOf("src") + "src".Length;
+                        int endIndex = (imgTag.LastIndexOf("\"")) - 2;
+                        string OriginalImagePath = imgTag.Substring(startIndex + 2, endIndex - startIndex);
+                        string imagefilepath = OriginalImagePath;
+                        if (imagefilepath.Contains("file:///"))
                         {
-                            string imagefilename3 = imagefilepath3.Substring(imagefilepath3.LastIndexOf("/") + 1);
+                            string imagefilename = imagefilepath.Substring(imagefilepath.LastIndexOf("/") + 1);
 
-                            int le3 = FileName.LastIndexOf(@"\");
-                            string temp3 = FileName.Substring(0, le3);
-                            string fullpath3 = System.IO.Path.Combine(temp3, dt.Rows[0][0].ToString(), imagefilename3);
+                            int folderEnd = FileName.LastIndexOf(@"\");
+                            string folder = FileName.Substring(0, folderEnd);
+                            string fullpath = System.IO.Path.Combine(folder, dt.Rows[0][0].ToString(), imagefilename);
                             // The URL is turned into a local path: the scheme is removed and %20
                             // becomes a space.
-                            imagefilepath3 = imagefilepath3.Replace("file:///", "").Replace("%20", " ").Replace("\"", "");
+                            imagefilepath = imagefilepath.Replace("file:///", "").Replace("%20", " ").Replace("\"", "");
                             try
                             {
-                                System.IO.Directory.CreateDirectory(System.IO.Path.Combine(temp3, dt.Rows[0][0].ToString()));
-                                System.IO.File.Copy(imagefilepath3, fullpath3, true);
-                                // The rewrite is made in dt2 and not in temp99, so the search
+                                System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, dt.Rows[0][0].ToString()));
+                                System.IO.File.Copy(imagefilepath, fullpath, true);
+                                // The rewrite is made in dt2 and not in sigRtf, so the search
                                 // keeps scanning the unchanged text.
-                                dt2.Rows[0][0] = dt2.Rows[0][0].ToString().Replace(OriginalImagePath3, fullpath3);
+                                dt2.Rows[0][0] = dt2.Rows[0][0].ToString().Replace(OriginalImagePath, fullpath);
                             }
                             catch (Exception)
                             {
@@ -442,7 +435,7 @@ namespace ExSignRules
 
                         // Moving past the current match stops the same IMG tag from being found
                         // again.
-                        pos3++;
+                        pos++;
                     }
                 }
                 xmlWriter.WriteString(dt2.Rows[0][0].ToString());
@@ -451,42 +444,42 @@ namespace ExSignRules
 
                 xmlWriter.WriteStartElement("SigHTML");
 
-                string temp9 = dt2.Rows[0][1].ToString();
-                if (temp9.Contains("<IMG"))
+                string sigHtml = dt2.Rows[0][1].ToString();
+                if (sigHtml.Contains("<IMG"))
                 {
-                    int pos4 = 0;
-                    while ((pos4 = temp9.IndexOf("<IMG", pos4)) != -1)
+                    int pos = 0;
+                    while ((pos = sigHtml.IndexOf("<IMG", pos)) != -1)
                     {
-                        string tt5 = temp9.Substring(pos4);
-                        int startSub4 = tt5.IndexOf(">");
-                        string tt6 = tt5.Substring(0, (startSub4 + 1));
-                        int startIndex4 = tt6.IndexOf("src") + "src".Length;
-                        int endIndex4 = (tt6.LastIndexOf("\"")) - 2;
-                        string OriginalImagePath4 = tt6.Substring(startIndex4 + 2, endIndex4 - startIndex4);
-                        string imagefilepath4 = OriginalImagePath4.ToString();
-                        string fullpath4;
-                        string temp4;
-                        string imagefilename4;
-                        if (imagefilepath4.Contains("file:///"))
+                        string imgTail = sigHtml.Substring(pos);
+                        int startSub = imgTail.IndexOf(">");
+                        string imgTag = imgTail.Substring(0, (startSub + 1));
+                        int startIndex = imgTag.IndexOf("src") + "src".Length;
+                        int endIndex = (imgTag.LastIndexOf("\"")) - 2;
+                        string OriginalImagePath = imgTag.Substring(startIndex + 2, endIndex - startIndex);
+                        string imagefilepath = OriginalImagePath;
+                        string fullpath;
+                        string folder;
+                        string imagefilename;
+                        if (imagefilepath.Contains("file:///"))
                         {
-                            imagefilename4 = imagefilepath4.Substring(imagefilepath4.LastIndexOf("/") + 1);
+                            imagefilename = imagefilepath.Substring(imagefilepath.LastIndexOf("/") + 1);
 
-                            int le4 = FileName.LastIndexOf(@"\");
-                            temp4 = FileName.Substring(0, le4);
-                            fullpath4 = System.IO.Path.Combine(temp4, dt.Rows[0][0].ToString(), imagefilename4);
-                            imagefilepath4 = imagefilepath4.Replace("file:///", "").Replace("%20", " ").Replace("\"", "");
+                            int folderEnd = FileName.LastIndexOf(@"\");
+                            folder = FileName.Substring(0, folderEnd);
+                            fullpath = System.IO.Path.Combine(folder, dt.Rows[0][0].ToString(), imagefilename);
+                            imagefilepath = imagefilepath.Replace("file:///", "").Replace("%20", " ").Replace("\"", "");
                             try
                             {
-                                System.IO.Directory.CreateDirectory(System.IO.Path.Combine(temp4, dt.Rows[0][0].ToString()));
-                                System.IO.File.Copy(imagefilepath4, fullpath4, true);
-                                dt2.Rows[0][1] = dt2.Rows[0][1].ToString().Replace(OriginalImagePath4, fullpath4);
+                                System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, dt.Rows[0][0].ToString()));
+                                System.IO.File.Copy(imagefilepath, fullpath, true);
+                                dt2.Rows[0][1] = dt2.Rows[0][1].ToString().Replace(OriginalImagePath, fullpath);
                             }
                             catch (Exception)
                             {
 
                             }
                         }
-                        pos4++;
+                        pos++;
                     }
                 }
 
@@ -518,8 +511,8 @@ namespace ExSignRules
             }
             #endregion
 
-            MainWindow mw_up = (MainWindow)Owner;
-            mw_up.St_bar_message("Rules exported successfully.");
+            MainWindow mainWindow = (MainWindow)Owner;
+            mainWindow.St_bar_message("Rules exported successfully.");
             this.Close();
 
         }

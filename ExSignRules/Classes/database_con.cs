@@ -130,10 +130,10 @@ log4net.LogManager.GetLogger(typeof(App));
         }
         public static DataTable Searching(string textbox_string)
         {
-            DataTable ab = new DataTable();
-            DataTable ab2 = new DataTable();
-            DataTable as1 = new DataTable();
-            DataTable abcd = new DataTable();
+            DataTable nameCondIds = new DataTable();
+            DataTable ruleCondIds = new DataTable();
+            DataTable condIds = new DataTable();
+            DataTable sigIds = new DataTable();
             DataTable searchingtable = new DataTable();
             string pattern = (textbox_string ?? "").Replace("'", "''");
             using (SQLiteConnection sqlcon = new SQLiteConnection(DbAddress))
@@ -141,40 +141,40 @@ log4net.LogManager.GetLogger(typeof(App));
                 try
                 {
 
-                    ab = Reading_table("Select tblRuleConditionsId from tblRules where RuleName LIKE '%" + pattern + "%' OR RuleDesc LIKE '%" + pattern + "%'");
-                    ab2 = ab.Copy();//Searching tblRules
-                    as1 = Reading_table("Select Id from tblRuleConditions where Field LIKE '%" + pattern + "%' OR Operator LIKE '%" + pattern + "%' OR Value LIKE '%" + pattern + "%'");
-                    if (ab2.Rows.Count == 0)
+                    nameCondIds = Reading_table("Select tblRuleConditionsId from tblRules where RuleName LIKE '%" + pattern + "%' OR RuleDesc LIKE '%" + pattern + "%'");
+                    ruleCondIds = nameCondIds.Copy();//Searching tblRules
+                    condIds = Reading_table("Select Id from tblRuleConditions where Field LIKE '%" + pattern + "%' OR Operator LIKE '%" + pattern + "%' OR Value LIKE '%" + pattern + "%'");
+                    if (ruleCondIds.Rows.Count == 0)
                     {
-                        searchingtable = as1.Copy();
+                        searchingtable = condIds.Copy();
 
                     }
                     else
                     {
-                        foreach (DataRow R2 in as1.Rows)
+                        foreach (DataRow condRow in condIds.Rows)
                         {
                             bool contains = false;
-                            foreach (DataRow R1 in ab.Rows)
+                            foreach (DataRow nameRow in nameCondIds.Rows)
                             {
-                                if (object.Equals(R2[0], R1[0]))
+                                if (object.Equals(condRow[0], nameRow[0]))
                                 {
                                     contains = true;
                                 }
                             }
                             if (contains == false)
                             {
-                                ab2.Rows.Add(R2[0]);
+                                ruleCondIds.Rows.Add(condRow[0]);
                             }
                         }
-                        searchingtable = ab2.Copy();
+                        searchingtable = ruleCondIds.Copy();
                     }
-                    abcd = Reading_table("Select Id from tblSignature where SigHTML LIKE '%" + pattern + "%' OR SigTEXT LIKE '%" + pattern + "%' ");
-                    foreach (DataRow R1 in abcd.Rows)
+                    sigIds = Reading_table("Select Id from tblSignature where SigHTML LIKE '%" + pattern + "%' OR SigTEXT LIKE '%" + pattern + "%' ");
+                    foreach (DataRow sigRow in sigIds.Rows)
                     {
                         bool contains = false;
-                        foreach (DataRow R2 in searchingtable.Rows)
+                        foreach (DataRow foundRow in searchingtable.Rows)
                         {
-                            if (object.Equals(R1[0], R2[0]))
+                            if (object.Equals(sigRow[0], foundRow[0]))
                             {
                                 contains = true;
                             }
@@ -182,7 +182,7 @@ log4net.LogManager.GetLogger(typeof(App));
                         if (contains == false)
                         {
                             DataRow dr = searchingtable.NewRow();
-                            dr[0] = R1.ItemArray.GetValue(0);
+                            dr[0] = sigRow.ItemArray.GetValue(0);
                             searchingtable.Rows.Add(dr);
                         }
                     }
@@ -217,14 +217,12 @@ log4net.LogManager.GetLogger(typeof(App));
             //Datatable which contains unique records will be return as output.
             return dTable;
         }
-        public static bool CheckDCconnectivity(string m_szRpsHost, string m_szUser, string m_szPassword)
+        public static bool CheckDCconnectivity(string szHost, string szUser, string szPassword)
         {
             bool bExists = false;
-            string[] values = { m_szRpsHost, m_szUser, m_szPassword };
-            DirectoryEntry entry = null;
-            entry = new DirectoryEntry(string.Format("LDAP://{0}",
-            values.GetValue(0).ToString()), values.GetValue(1).ToString(),
-            values.GetValue(2).ToString(),
+            DirectoryEntry entry = new DirectoryEntry(string.Format("LDAP://{0}",
+            szHost), szUser,
+            szPassword,
             AuthenticationTypes.Secure |
             AuthenticationTypes.Sealing |
             AuthenticationTypes.Signing);
@@ -234,8 +232,6 @@ log4net.LogManager.GetLogger(typeof(App));
                 try
                 {
                     string name = entry.Name;
-                    bExists = true;
-
                     bExists = true;
                 }
                 catch (Exception)
