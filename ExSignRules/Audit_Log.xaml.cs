@@ -33,7 +33,7 @@ namespace ExSignRules
         public Audit_Log()
         {
             InitializeComponent();
-            this.log_datepicker.SelectedDate = DateTime.Today.Date;
+            this.log_datepicker.SelectedDate = DateTime.Today;
         }
         /// <summary>
         /// All rows are read from log_tb and filtered by day here, so a new day's log needs no new
@@ -48,10 +48,8 @@ namespace ExSignRules
                     try
                     {
                         sqlite_conn.Open();
-                        DataTable dt_stattab;
-                        SQLiteCommand sqlite_cmd;
-                        dt_stattab = new DataTable();
-                        sqlite_cmd = new SQLiteCommand(sqlite_conn);
+                        DataTable dt_stattab = new DataTable();
+                        SQLiteCommand sqlite_cmd = new SQLiteCommand(sqlite_conn);
                         sqlite_cmd.CommandText = "Select DATE, Message, User from log_tb ";
                         // The statement is run once here and run again by the adapter's Fill.
                         sqlite_cmd.ExecuteNonQuery();
@@ -65,28 +63,26 @@ namespace ExSignRules
                             dttm = Convert.ToDateTime(dt_stattab.Rows[j][0]);
                             // SelectedDate is a nullable date, and the dates are compared by day
                             // only, so the time of day never matters.
-                            if (log_datepicker.SelectedDate == dttm.Date.Date)
+                            if (log_datepicker.SelectedDate == dttm.Date)
                             {
-                                var vvm = new Log_data
+                                this.log_datagrid.Items.Add(new Log_data
                                 {
                                     Op = dt_stattab.Rows[j]["Message"].ToString(),
                                     date = dt_stattab.Rows[j]["Date"].ToString(),
                                     user = dt_stattab.Rows[j]["User"].ToString()
-                                };
-                                this.log_datagrid.Items.Add(vvm);
+                                });
                             }
                         }
                         // A single placeholder row is shown when no entry matches the day, so the
                         // grid is never empty.
                         if (this.log_datagrid.Items.Count == 0)
                         {
-                            var vvm1 = new Log_data
+                            this.log_datagrid.Items.Add(new Log_data
                             {
                                 Op = "No log exists on selected date",
                                 date = "",
                                 user = ""
-                            };
-                            this.log_datagrid.Items.Add(vvm1);
+                            });
                         }
                         sqlite_conn.Close();
                     }

@@ -55,15 +55,15 @@ namespace ExSignRules
             //DC connectivity panel
             string registry_name = @"SOFTWARE\ExSign\";
             string domain = database_con.ReadKey(registry_name, "Domain");
-            string userename = database_con.ReadKey(registry_name, "Username");
-            string password = DecStr(database_con.ReadKey(registry_name, "Password"), userename);
-            Dashboard_DC_DC.Text = domain.ToString();
-            Dashboard_DC_Username.Text = userename.ToString();
+            string username = database_con.ReadKey(registry_name, "Username");
+            string password = DecStr(database_con.ReadKey(registry_name, "Password"), username);
+            Dashboard_DC_DC.Text = domain;
+            Dashboard_DC_Username.Text = username;
             //Sent items panel
             string sentitemenb = database_con.ReadKey(registry_name, "SentItemsEnabled");
             string ewsurl = database_con.ReadKey(registry_name, "EWS");
-            string adminusename = database_con.ReadKey(registry_name, "AdminUsername");
-            var enablesentitem = database_con.ReadKey(registry_name, "SentItemsCopy");
+            string adminusername = database_con.ReadKey(registry_name, "AdminUsername");
+            var sentitemcopy = database_con.ReadKey(registry_name, "SentItemsCopy");
             // The registry flags are compared with the string "1". Any other value, including a
             // missing or empty key, shows the negative text.
             if (sentitemenb == "1")
@@ -72,7 +72,7 @@ namespace ExSignRules
                 Dashboard_Sent_Status_En.Text = "No";
 
 
-            if (enablesentitem == "1")
+            if (sentitemcopy == "1")
                 Dashboard_Sent_Copy_En.Text = "Enabled";
             else
                 Dashboard_Sent_Copy_En.Text = "Disabled";
@@ -89,7 +89,7 @@ namespace ExSignRules
                 Dashboard_Sent_Mailboxes.Text = "Update all mailboxes";
 
             Dashboard_Sent_EWS.Text = ewsurl;
-            Dashboard_Sent_Username.Text = adminusename;
+            Dashboard_Sent_Username.Text = adminusername;
 
             //background worker
             BackgroundWorker bw1 = new BackgroundWorker();
@@ -145,9 +145,8 @@ namespace ExSignRules
             else if (type == "Disabled")
                 Dashboard_Service_Startup_cmb.SelectedIndex = 2;
 
-            DataTable qry_result = new DataTable();
-            string querry = "SELECT * FROM tblSentSignature";
-            qry_result = database_con.Reading_table(querry);
+            string query = "SELECT * FROM tblSentSignature";
+            DataTable qry_result = database_con.Reading_table(query);
             if (qry_result != null)
             {
                 Dashboard_Stats_Email.Text = qry_result.Rows.Count.ToString();
@@ -223,9 +222,9 @@ namespace ExSignRules
         /// </summary>
         void OnProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            int wout = e.ProgressPercentage;
+            int dc_con = e.ProgressPercentage;
             string ews_con = e.UserState.ToString();
-            if (wout == 1)
+            if (dc_con == 1)
             {
                 Dashboard_DC_Status.Text = "Connected";
             }
@@ -242,33 +241,33 @@ namespace ExSignRules
         /// </summary>
         private void bw_Dashboard(object sender, DoWorkEventArgs e)
         {
-            int wout = 0;
+            int dc_con = 0;
             string ews_con = "Not Enabled";
             BackgroundWorker worker = (BackgroundWorker)sender;
 
             //DC connectivity panel
             string registry_name = @"SOFTWARE\ExSign\";
             string domain = database_con.ReadKey(registry_name, "Domain");
-            string userename = database_con.ReadKey(registry_name, "Username");
-            string password = DecStr(database_con.ReadKey(registry_name, "Password"), userename);
-            // An empty domain, username or decrypted password skips the check, so wout stays 0 and
+            string username = database_con.ReadKey(registry_name, "Username");
+            string password = DecStr(database_con.ReadKey(registry_name, "Password"), username);
+            // An empty domain, username or decrypted password skips the check, so dc_con stays 0 and
             // the panel shows "Not Connected".
-            if (domain != "" && userename != "" && password != "")
+            if (domain != "" && username != "" && password != "")
             {
-                if (database_con.CheckDCconnectivity(domain, userename, password))
+                if (database_con.CheckDCconnectivity(domain, username, password))
                 {
-                    wout = 1;
+                    dc_con = 1;
                 }
                 else
                 {
-                    wout = 0;
+                    dc_con = 0;
                 }
             }
 
             //Sent items panel
             string sentitemenb = database_con.ReadKey(registry_name, "SentItemsEnabled");
             string ewsurl = database_con.ReadKey(registry_name, "EWS");
-            string adminusename = database_con.ReadKey(registry_name, "AdminUsername");
+            string adminusername = database_con.ReadKey(registry_name, "AdminUsername");
             EWSWrapper EWSConnection_ws = new EWSWrapper();
             // Unless SentItemsEnabled is exactly "1", ews_con keeps "Not Enabled" and no Exchange
             // call is made.
@@ -280,10 +279,10 @@ namespace ExSignRules
                     // EWS is reported as connected only if the management role assignment exists.
                     // If it is missing, one assignment is made for the admin username, and only a
                     // successful result counts.
-                    bool flag_role = MyPSocObj.GetManagementRoleAssignment(adminusename);
+                    bool flag_role = MyPSocObj.GetManagementRoleAssignment(adminusername);
                     if (!flag_role)
                     {
-                        flag_role = MyPSocObj.SetManagementRoleAssignment(adminusename, "");
+                        flag_role = MyPSocObj.SetManagementRoleAssignment(adminusername, "");
                     }
                     if (flag_role)
                     {
@@ -299,7 +298,7 @@ namespace ExSignRules
             }
             // Exactly one progress report per run. Both results travel together, so the two status
             // texts are always updated at the same time.
-            worker.ReportProgress(wout, ews_con);
+            worker.ReportProgress(dc_con, ews_con);
         }
         private void dispatcherTimer_dashboard(object sender, EventArgs e)
         {
@@ -755,13 +754,12 @@ namespace ExSignRules
             CbxField.Name = "Field" + sub_rule_num.ToString();
             try
             {
-                string querry = "SELECT * FROM tblFields";
+                string query = "SELECT * FROM tblFields";
                 DataTable dt = new DataTable();
-                DataTable dt1 = new DataTable();
                 // Copies only the first column into a one-column table, so DisplayMemberPath
                 // "Name" always resolves.
                 dt.Columns.Add("Name", typeof(string));
-                dt1 = database_con.Reading_table(querry);
+                DataTable dt1 = database_con.Reading_table(query);
                 for (int j = 0; j < dt1.Rows.Count; j++)
                 {
                     string name = dt1.Rows[j][0].ToString();

@@ -70,13 +70,12 @@ namespace ExSignRules
                                 if (opt == "Days")
                                 {
                                     Xceed.Wpf.Toolkit.CheckComboBox chk_day = UIHelper.FindChild<Xceed.Wpf.Toolkit.CheckComboBox>(cond_canvas, "Day" + i.ToString());
-                                    Days days = new Days();
                                     // Each selected day name is appended with a trailing comma,
                                     // e.g. two days give "Name1,Name2,". The names follow whatever
                                     // val already holds from the Value box.
                                     for (int k = 0; k < chk_day.SelectedItems.Count; k++)
                                     {
-                                        days = chk_day.SelectedItems[k] as Days;
+                                        Days days = chk_day.SelectedItems[k] as Days;
                                         val += days.Name;
                                         val += ",";
                                     }
@@ -195,10 +194,9 @@ namespace ExSignRules
                                     if (opt == "Days")
                                     {
                                         Xceed.Wpf.Toolkit.CheckComboBox chk_day = UIHelper.FindChild<Xceed.Wpf.Toolkit.CheckComboBox>(cond_canvas, "Day" + i.ToString());
-                                        Days days = new Days();
                                         for (int k = 0; k < chk_day.SelectedItems.Count; k++)
                                         {
-                                            days = chk_day.SelectedItems[k] as Days;
+                                            Days days = chk_day.SelectedItems[k] as Days;
                                             val += days.Name;
                                             val += ",";
                                         }

@@ -156,14 +156,13 @@ namespace ExSignRules
                             if (opt_sel == "Days")
                             {
                                 Xceed.Wpf.Toolkit.CheckComboBox day = UIHelper.FindChild<Xceed.Wpf.Toolkit.CheckComboBox>(cond_canvas, "Day" + i.ToString());
-                                Days d_item = new Days();
                                 int tk = 0;
                                 // A Days condition with no day ticked is dropped rather than saved
                                 // with an empty value.
                                 if (day.SelectedItems.Count == 0) { continue; }
                                 for (; tk < day.SelectedItems.Count;)
                                 {
-                                    d_item = day.SelectedItems[tk] as Days;
+                                    Days d_item = day.SelectedItems[tk] as Days;
                                     // The stored value is every selected day name followed by a
                                     // comma, trailing comma included. For example, ticking two
                                     // days stores "Name1,Name2,".
@@ -296,11 +295,10 @@ namespace ExSignRules
                             if (opt_sel == "Days")
                             {
                                 Xceed.Wpf.Toolkit.CheckComboBox day = UIHelper.FindChild<Xceed.Wpf.Toolkit.CheckComboBox>(cond_canvas, "Day" + i.ToString());
-                                Days d_item = new Days();
                                 int tk = 0;
                                 for (; tk < day.SelectedItems.Count;)
                                 {
-                                    d_item = day.SelectedItems[tk] as Days;
+                                    Days d_item = day.SelectedItems[tk] as Days;
                                     value_txt += d_item.Name;
                                     value_txt += ",";
                                     tk++;
@@ -372,12 +370,11 @@ namespace ExSignRules
                                 if (opt_sel == "Days")
                                 {
                                     Xceed.Wpf.Toolkit.CheckComboBox day = UIHelper.FindChild<Xceed.Wpf.Toolkit.CheckComboBox>(cond_canvas, "Day" + i.ToString());
-                                    Days d_item = new Days();
                                     int tk = 0;
                                     if (day.SelectedItems.Count == 0) { continue; }
                                     for (; tk < day.SelectedItems.Count;)
                                     {
-                                        d_item = day.SelectedItems[tk] as Days;
+                                        Days d_item = day.SelectedItems[tk] as Days;
                                         value_txt += d_item.Name;
                                         value_txt += ",";
                                         tk++;

@@ -130,10 +130,6 @@ log4net.LogManager.GetLogger(typeof(App));
         }
         public static DataTable Searching(string textbox_string)
         {
-            DataTable nameCondIds = new DataTable();
-            DataTable ruleCondIds = new DataTable();
-            DataTable condIds = new DataTable();
-            DataTable sigIds = new DataTable();
             DataTable searchingtable = new DataTable();
             string pattern = (textbox_string ?? "").Replace("'", "''");
             using (SQLiteConnection sqlcon = new SQLiteConnection(DbAddress))
@@ -141,9 +137,9 @@ log4net.LogManager.GetLogger(typeof(App));
                 try
                 {
 
-                    nameCondIds = Reading_table("Select tblRuleConditionsId from tblRules where RuleName LIKE '%" + pattern + "%' OR RuleDesc LIKE '%" + pattern + "%'");
-                    ruleCondIds = nameCondIds.Copy();//Searching tblRules
-                    condIds = Reading_table("Select Id from tblRuleConditions where Field LIKE '%" + pattern + "%' OR Operator LIKE '%" + pattern + "%' OR Value LIKE '%" + pattern + "%'");
+                    DataTable nameCondIds = Reading_table("Select tblRuleConditionsId from tblRules where RuleName LIKE '%" + pattern + "%' OR RuleDesc LIKE '%" + pattern + "%'");
+                    DataTable ruleCondIds = nameCondIds.Copy();//Searching tblRules
+                    DataTable condIds = Reading_table("Select Id from tblRuleConditions where Field LIKE '%" + pattern + "%' OR Operator LIKE '%" + pattern + "%' OR Value LIKE '%" + pattern + "%'");
                     if (ruleCondIds.Rows.Count == 0)
                     {
                         searchingtable = condIds.Copy();
@@ -168,7 +164,7 @@ log4net.LogManager.GetLogger(typeof(App));
                         }
                         searchingtable = ruleCondIds.Copy();
                     }
-                    sigIds = Reading_table("Select Id from tblSignature where SigHTML LIKE '%" + pattern + "%' OR SigTEXT LIKE '%" + pattern + "%' ");
+                    DataTable sigIds = Reading_table("Select Id from tblSignature where SigHTML LIKE '%" + pattern + "%' OR SigTEXT LIKE '%" + pattern + "%' ");
                     foreach (DataRow sigRow in sigIds.Rows)
                     {
                         bool contains = false;
