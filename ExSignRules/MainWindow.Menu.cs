@@ -52,7 +52,7 @@ namespace ExSignRules
                             System.Windows.Controls.TextBox txt_value = UIHelper.FindChild<System.Windows.Controls.TextBox>(cond_canvas, "Value" + i.ToString());
                             // The stored name is taken from the first column of the selected
                             // DataRowView.
-                            string rule = (Combo_field.SelectedValue as System.Data.DataRowView).Row.ItemArray.GetValue(0).ToString();
+                            string field = (Combo_field.SelectedValue as System.Data.DataRowView).Row.ItemArray.GetValue(0).ToString();
                             string opt = (Combo_optn.SelectedValue as System.Data.DataRowView).Row.ItemArray.GetValue(0).ToString();
                             string val = "";
                             if (txt_value != null)
@@ -65,7 +65,7 @@ namespace ExSignRules
                             }
                             // A Timings row is added for the Days, Active Hours or Date Range
                             // operator.
-                            if (rule == "Timings")
+                            if (field == "Timings")
                             {
                                 if (opt == "Days")
                                 {
@@ -79,7 +79,7 @@ namespace ExSignRules
                                         val += days.Name;
                                         val += ",";
                                     }
-                                    New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                    New_sub_rule_list.Add(new Rule_data { Field = field, Operator = opt, Value = val });
                                 }
                                 else if (opt == "Active Hours")
                                 {
@@ -93,19 +93,19 @@ namespace ExSignRules
                                     val = val + "To";
                                     DateTimeUpDown end_time = UIHelper.FindChild<DateTimeUpDown>(cond_canvas, "end_time_" + i.ToString());
                                     val = val + end_time.Value;
-                                    New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                    New_sub_rule_list.Add(new Rule_data { Field = field, Operator = opt, Value = val });
                                 }
                                 else if (opt == "Date Range")
                                 {
                                     if (val == "")
                                     { continue; }
-                                    New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                    New_sub_rule_list.Add(new Rule_data { Field = field, Operator = opt, Value = val });
                                 }
 
                             }
                             else
                             {
-                                New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                New_sub_rule_list.Add(new Rule_data { Field = field, Operator = opt, Value = val });
                             }
                         }
                         catch (Exception ex)
@@ -114,25 +114,23 @@ namespace ExSignRules
                     }
                     // All condition rows of the copy are stored under this one Id. The new
                     // tblRules row then points at that Id through tblRuleConditionsId.
-                    int rule_cond_id;
-                    rule_cond_id = database_con.Reading_tbl_id("tblRuleConditionsId", "tblRules");
+                    int rule_cond_id = database_con.Reading_tbl_id("tblRuleConditionsId", "tblRules");
                     for (; j < New_sub_rule_list.Count; j++)
                     {
-                        string mm = SqlQuote(New_sub_rule_list[j].Field);
-                        string nn = SqlQuote(New_sub_rule_list[j].Operator);
-                        string oo = SqlQuote(New_sub_rule_list[j].Value);
+                        string field = SqlQuote(New_sub_rule_list[j].Field);
+                        string oprt = SqlQuote(New_sub_rule_list[j].Operator);
+                        string value = SqlQuote(New_sub_rule_list[j].Value);
                         database_con.Insert_rule("INSERT INTO tblRuleConditions ( Id, Field, Operator, Value) " +
-                        "VALUES (" + rule_cond_id + " , '" + mm + "' , '" + nn + "' , '" + oo + "' );");
+                        "VALUES (" + rule_cond_id + " , '" + field + "' , '" + oprt + "' , '" + value + "' );");
                     }
                     // SigHTML receives htmlEditor content and SigRTF receives rtfhtmlEditor
                     // content.
-                    string rtf_css = htmlEditor.ContentHtml;
-                    string rtf_htmlcss = rtfhtmlEditor.ContentHtml;
-                    string rtf_txt = sig_tab_txtblk.Text;
-                    int rule_sig_id;
-                    rule_sig_id = database_con.Reading_tbl_id("tblSignatureId", "tblRules");
+                    string html_sig = htmlEditor.ContentHtml;
+                    string rtf_sig = rtfhtmlEditor.ContentHtml;
+                    string txt_sig = sig_tab_txtblk.Text;
+                    int rule_sig_id = database_con.Reading_tbl_id("tblSignatureId", "tblRules");
                     database_con.Insert_rule("INSERT INTO tblSignature (Id, SigRTF, SigHTML,SigTEXT) " +
-                    "VALUES (" + rule_sig_id + ", '" + SqlQuote(rtf_htmlcss) + "' , '" + SqlQuote(rtf_css) + "' , '" + SqlQuote(rtf_txt) + "');");
+                    "VALUES (" + rule_sig_id + ", '" + SqlQuote(rtf_sig) + "' , '" + SqlQuote(html_sig) + "' , '" + SqlQuote(txt_sig) + "');");
                     // Enable is stored as the text of a bool, "True" or "False".
                     // proc_rule.IsChecked is a bool?, so StopProcessing gets "True", "False", or
                     // an empty string when it is null.
@@ -178,7 +176,7 @@ namespace ExSignRules
                                 ComboBox Combo_field = UIHelper.FindChild<ComboBox>(cond_canvas, "Field" + i.ToString());
                                 System.Windows.Controls.ComboBox Combo_optn = UIHelper.FindChild<System.Windows.Controls.ComboBox>(cond_canvas, "Optn" + i.ToString());
                                 System.Windows.Controls.TextBox txt_value = UIHelper.FindChild<System.Windows.Controls.TextBox>(cond_canvas, "Value" + i.ToString());
-                                string rule = (Combo_field.SelectedValue as System.Data.DataRowView).Row.ItemArray.GetValue(0).ToString();
+                                string field = (Combo_field.SelectedValue as System.Data.DataRowView).Row.ItemArray.GetValue(0).ToString();
                                 string opt = (Combo_optn.SelectedValue as System.Data.DataRowView).Row.ItemArray.GetValue(0).ToString();
                                 string val = "";
                                 if (txt_value != null)
@@ -189,7 +187,7 @@ namespace ExSignRules
                                 {
                                     continue;
                                 }
-                                if (rule == "Timings")
+                                if (field == "Timings")
                                 {
                                     if (opt == "Days")
                                     {
@@ -200,7 +198,7 @@ namespace ExSignRules
                                             val += days.Name;
                                             val += ",";
                                         }
-                                        New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                        New_sub_rule_list.Add(new Rule_data { Field = field, Operator = opt, Value = val });
 
                                     }
                                     else if (opt == "Active Hours")
@@ -211,42 +209,40 @@ namespace ExSignRules
                                         val = val + "To";
                                         DateTimeUpDown end_time = UIHelper.FindChild<DateTimeUpDown>(cond_canvas, "end_time_" + i.ToString());
                                         val = val + end_time.Value;
-                                        New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                        New_sub_rule_list.Add(new Rule_data { Field = field, Operator = opt, Value = val });
                                     }
                                     else if (opt == "Date Range")
                                     {
                                         if (val == "")
                                         { continue; }
-                                        New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                        New_sub_rule_list.Add(new Rule_data { Field = field, Operator = opt, Value = val });
                                     }
 
                                 }
                                 else
                                 {
-                                    New_sub_rule_list.Add(new Rule_data { Field = rule, Operator = opt, Value = val });
+                                    New_sub_rule_list.Add(new Rule_data { Field = field, Operator = opt, Value = val });
                                 }
                             }
                             catch (Exception ex)
                             {
                             }
                         }
-                        int rule_cond_id;
-                        rule_cond_id = database_con.Reading_tbl_id("tblRuleConditionsId", "tblRules");
+                        int rule_cond_id = database_con.Reading_tbl_id("tblRuleConditionsId", "tblRules");
                         for (; j < New_sub_rule_list.Count; j++)
                         {
-                            string mm = SqlQuote(New_sub_rule_list[j].Field);
-                            string nn = SqlQuote(New_sub_rule_list[j].Operator);
-                            string oo = SqlQuote(New_sub_rule_list[j].Value);
+                            string field = SqlQuote(New_sub_rule_list[j].Field);
+                            string oprt = SqlQuote(New_sub_rule_list[j].Operator);
+                            string value = SqlQuote(New_sub_rule_list[j].Value);
                             database_con.Insert_rule("INSERT INTO tblRuleConditions ( Id, Field, Operator, Value) " +
-                            "VALUES (" + rule_cond_id + " , '" + mm + "' , '" + nn + "' , '" + oo + "' );");
+                            "VALUES (" + rule_cond_id + " , '" + field + "' , '" + oprt + "' , '" + value + "' );");
                         }
-                        string rtf_css = htmlEditor.ContentHtml;
-                        string rtf_htmlcss = rtfhtmlEditor.ContentHtml;
-                        string rtf_txt = sig_tab_txtblk.Text;
-                        int rule_sig_id;
-                        rule_sig_id = database_con.Reading_tbl_id("tblSignatureId", "tblRules");
+                        string html_sig = htmlEditor.ContentHtml;
+                        string rtf_sig = rtfhtmlEditor.ContentHtml;
+                        string txt_sig = sig_tab_txtblk.Text;
+                        int rule_sig_id = database_con.Reading_tbl_id("tblSignatureId", "tblRules");
                         database_con.Insert_rule("INSERT INTO tblSignature (Id, SigRTF, SigHTML,SigTEXT) " +
-                        "VALUES (" + rule_sig_id + ", '" + SqlQuote(rtf_htmlcss) + "' , '" + SqlQuote(rtf_css) + "' , '" + SqlQuote(rtf_txt) + "');");
+                        "VALUES (" + rule_sig_id + ", '" + SqlQuote(rtf_sig) + "' , '" + SqlQuote(html_sig) + "' , '" + SqlQuote(txt_sig) + "');");
                         bool isEnabled = en_dis_rule.IsChecked == true;
                         rule_name_txtbx.Text = "Copy of " + rule_name_txtbx.Text;
                         database_con.Insert_rule("INSERT INTO tblRules ( RuleName, tblSignatureId , tblRuleConditionsId, RuleDesc, Enable, Priority, CreatedBy, ModifiedBy, DateCreated, DateModified, StopProcessing, Type) " +
@@ -511,7 +507,7 @@ namespace ExSignRules
         /// </summary>
         private void Imp_DC_Click(object sender, RoutedEventArgs e)
         {
-            string fileName = "";
+            string fileText = "";
             Microsoft.Win32.OpenFileDialog openfile = new Microsoft.Win32.OpenFileDialog();
             openfile.Filter = "JSON file (*.json)|*.json";
             string InstallPath = database_con.ReadKey(@"SOFTWARE\ExSign\", "InstallPath");
@@ -525,14 +521,13 @@ namespace ExSignRules
             bool? result = openfile.ShowDialog();
             if (result == true)
             {
-                // Despite its name, fileName holds the file's text. If the dialog is cancelled it
-                // stays "", and nothing is applied.
-                fileName = File.ReadAllText(openfile.FileName);
+                // If the dialog is cancelled fileText stays "", and nothing is applied.
+                fileText = File.ReadAllText(openfile.FileName);
             }
-            if (fileName != "")
+            if (fileText != "")
             {
                 SettingsClass settingsClass;
-                try { settingsClass = JsonConvert.DeserializeObject<SettingsClass>(fileName); }
+                try { settingsClass = JsonConvert.DeserializeObject<SettingsClass>(fileText); }
                 catch (JsonException) { settingsClass = null; }
                 if (settingsClass == null)
                 {
@@ -604,7 +599,6 @@ namespace ExSignRules
                         St_bar_message(ex.Message);
                     }
                     this.Cursor = System.Windows.Input.Cursors.Arrow;
-                    this.Cursor = System.Windows.Input.Cursors.Arrow;
                 }
                 else
                 {
@@ -620,9 +614,9 @@ namespace ExSignRules
         private void Exp_DC_Click(object sender, RoutedEventArgs e)
         {
             string SettingsPath = @"SOFTWARE\ExSign\";
-            string xtext = database_con.ReadKey(SettingsPath, "Domain");
-            string ytext = database_con.ReadKey(SettingsPath, "Username");
-            string Pass = database_con.ReadKey(SettingsPath, "Password");
+            string domain = database_con.ReadKey(SettingsPath, "Domain");
+            string username = database_con.ReadKey(SettingsPath, "Username");
+            string password = database_con.ReadKey(SettingsPath, "Password");
             string sentEnb = database_con.ReadKey(SettingsPath, "SentItemsEnabled");
             string copyEnb = database_con.ReadKey(SettingsPath, "SentItemsCopy");
             string EWS = database_con.ReadKey(SettingsPath, "EWS");
@@ -670,20 +664,20 @@ namespace ExSignRules
                 for (; j < dtdel.Rows.Count; j++)
                 {
                     // Only the first column of each tblSentMailboxes row is exported.
-                    string namm = dtdel.Rows[j][0].ToString();
-                    sentMailboxs.Add(namm);
+                    string mailbox = dtdel.Rows[j][0].ToString();
+                    sentMailboxs.Add(mailbox);
                 }
             }
             var json = JsonConvert.SerializeObject(new SettingsClass
             {
-                domainName = xtext.ToString(),
-                username = ytext.ToString(),
-                password = Pass.ToString(),
+                domainName = domain,
+                username = username,
+                password = password,
                 sentEnabled = sentEnabled,
                 makeCopy = copyEnabled,
-                adminEWS = EWS.ToString(),
-                adminUsername = adminUsername.ToString(),
-                adminPassword = adminPassword.ToString(),
+                adminEWS = EWS,
+                adminUsername = adminUsername,
+                adminPassword = adminPassword,
                 sentMailbox = method,
                 sentMailboxSelection = sentMailboxs
             });
@@ -710,7 +704,6 @@ namespace ExSignRules
                 // is then written by WriteAllText.
                 if ((myStream = saveFileDialog1.OpenFile()) != null)
                 {
-                    System.IO.StreamWriter sw = new System.IO.StreamWriter(myStream);
                     myStream.Close();
                     File.WriteAllText(saveFileDialog1.FileName, json);
                 }

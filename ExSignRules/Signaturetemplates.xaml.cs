@@ -15,7 +15,7 @@ namespace ExSignRules
   public partial class SignatureTemplates : Window
   {
     public List<Template_List> Template_listbox_list = new List<Template_List>();
-    private string intall_path;
+    private string install_path;
     CheckBox prechkd = new CheckBox();
 
     public SignatureTemplates()
@@ -23,8 +23,7 @@ namespace ExSignRules
       InitializeComponent();
       // The install path read here is the root for the template folders and for the file URLs
       // built for images.
-      string install_path_txt = database_con.ReadKey("SOFTWARE\\ExSign\\", "InstallPath");
-      intall_path = install_path_txt.ToString();
+      install_path = database_con.ReadKey("SOFTWARE\\ExSign\\", "InstallPath");
       RefreshTemplateList();
       htmlEditor.hidetoolbar();
       rtfhtmlEditor.hidetoolbar();
@@ -41,7 +40,7 @@ namespace ExSignRules
         DataTable DT = database_con.Reading_table("SELECT * FROM tblTemplates");
         // The table is used as it stands when its row count equals the number of .html files
         // under Templates, or when it was just rebuilt; any other count rebuilds it from disk.
-        var foldercountperlist = Directory.GetFiles(intall_path + "/Templates", "*.html", SearchOption.AllDirectories).Length;
+        var foldercountperlist = Directory.GetFiles(install_path + "/Templates", "*.html", SearchOption.AllDirectories).Length;
 
         if (DT.Rows.Count == foldercountperlist || rebuilt)
         {
@@ -72,8 +71,8 @@ namespace ExSignRules
           // Clears the table so the rebuild holds exactly one row per .html file.
           database_con.Insert_rule("DELETE FROM tblTemplates");
 
-          string[] HTML_Files = Directory.GetFiles(intall_path + "/Templates", "*.html", SearchOption.AllDirectories);
-          string[] Text_files = Directory.GetFiles(intall_path + "/Templates", "*.txt", SearchOption.AllDirectories);
+          string[] HTML_Files = Directory.GetFiles(install_path + "/Templates", "*.html", SearchOption.AllDirectories);
+          string[] Text_files = Directory.GetFiles(install_path + "/Templates", "*.txt", SearchOption.AllDirectories);
 
           int i = 0;
 
@@ -81,12 +80,12 @@ namespace ExSignRules
           {
             try
             {
-              var html_text = File.ReadAllText(HTML_Files[i].ToString());
+              var html_text = File.ReadAllText(HTML_Files[i]);
               // Pairs each .html file with the .txt file in its own folder; a template whose text
               // file is missing is skipped.
               var sig_text = File.ReadAllText(Array.Find(Text_files, t => Path.GetDirectoryName(t) == Path.GetDirectoryName(HTML_Files[i])));
 
-              string foldlistname = HTML_Files[i].ToString();
+              string foldlistname = HTML_Files[i];
               // Takes the text between "Templates\" and the last backslash, e.g.
               // "...\Templates\Blue\sig.html" gives "Blue".
               int startIndex = foldlistname.IndexOf("Templates") + "Templates".Length;
@@ -165,7 +164,7 @@ namespace ExSignRules
           string imgname = endcheck.Substring(startindex + 2, endindex - startindex);
           if (!imgname.Contains("file:///"))
           {
-            string image_name = "file:///" + intall_path + "/Templates/" + foldername + "/" + imgname;
+            string image_name = "file:///" + install_path + "/Templates/" + foldername + "/" + imgname;
             // Replace changes every occurrence of the name in the signature, not only this tag.
             signature = signature.Replace(imgname, image_name);
           }
@@ -189,7 +188,7 @@ namespace ExSignRules
           string imgname = endcheck.Substring(startindex + 2, endindex - startindex);
           if (!imgname.Contains("file:///"))
           {
-            string image_name = "file:///" + intall_path + "/Templates/" + foldername + "/" + imgname;
+            string image_name = "file:///" + install_path + "/Templates/" + foldername + "/" + imgname;
             signature = signature.Replace(imgname, image_name);
           }
 
