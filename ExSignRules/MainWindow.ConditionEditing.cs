@@ -44,7 +44,7 @@ namespace ExSignRules
             double top = Canvas.GetTop(cb);
             // The first column of the selected DataRowView holds the option text compared below; a
             // selection with no row would fail here.
-            string str_obj_at = (((sender as ComboBox).SelectedValue as System.Data.DataRowView).Row.ItemArray.GetValue(0)).ToString();
+            string selected_option = (((sender as ComboBox).SelectedValue as System.Data.DataRowView).Row.ItemArray.GetValue(0)).ToString();
             // Controls left by the previous option are removed first so that switching options
             // never leaves two editors stacked at the same top position.
             CheckComboBox day_name = UIHelper.FindChild<CheckComboBox>(cond_canvas, "Day" + tag_num_st);
@@ -65,10 +65,10 @@ namespace ExSignRules
                 cond_canvas.Children.Remove(txt_end_time);
                 cond_canvas.Children.Remove(end_time);
             }
-            TextBox val1 = UIHelper.FindChild<TextBox>(cond_canvas, "Value" + tag_num_st);
-            if (val1 != null)
+            TextBox value_box = UIHelper.FindChild<TextBox>(cond_canvas, "Value" + tag_num_st);
+            if (value_box != null)
             {
-                cond_canvas.Children.Remove(val1);
+                cond_canvas.Children.Remove(value_box);
             }
             Button ou_select = UIHelper.FindChild<Button>(cond_canvas, "Select_Date" + tag_num_st);
             if (ou_select != null)
@@ -77,7 +77,7 @@ namespace ExSignRules
             }
             // Each option builds its editor at left 300 and the same top as the combo box, so the
             // editor lines up with its row.
-            if (str_obj_at == "Days")
+            if (selected_option == "Days")
             {
                 CheckComboBox cc = new CheckComboBox();
                 cc.Name = "Day" + tag_num_st;
@@ -104,7 +104,7 @@ namespace ExSignRules
                 Canvas.SetLeft(cc, 300);
                 Canvas.SetTop(cc, top);
             }
-            else if (str_obj_at == "Active Hours")
+            else if (selected_option == "Active Hours")
             {
                 TextBlock from = new TextBlock();
                 from.FontSize = 14;
@@ -146,7 +146,7 @@ namespace ExSignRules
             }
             // A date range is kept as comma-separated text in a plain text box; focusing it swaps
             // in a calendar for picking dates.
-            if (str_obj_at == "Date Range" )
+            if (selected_option == "Date Range" )
             {
                 TextBox date_val = new TextBox();
                 date_val.Name = "Value" + tag_num_st;
@@ -236,7 +236,7 @@ namespace ExSignRules
         }
         private void RmvBtn_Click(object sender, RoutedEventArgs e)
         {
-            string val1 = "";
+            string val_text = "";
             if (System.Windows.MessageBox.Show("Are you sure you want to delete the specified condition?", "Warning", MessageBoxButton.YesNo).ToString() == "Yes")
             {
                 Button remove_btn = sender as Button;
@@ -268,7 +268,7 @@ namespace ExSignRules
                 }
                 if (val != null )
                 {
-                    val1 = val.Text;
+                    val_text = val.Text;
                 }
 
                 // Rows numbered up to db_rule_num were loaded from the database and are queued for
@@ -358,7 +358,7 @@ namespace ExSignRules
                     // no row number.
                     while (i < New_sub_rule_list.Count)
                     {
-                        if (field_val == New_sub_rule_list[i].Field && opt_val == New_sub_rule_list[i].Operator && val1 == New_sub_rule_list[i].Value)
+                        if (field_val == New_sub_rule_list[i].Field && opt_val == New_sub_rule_list[i].Operator && val_text == New_sub_rule_list[i].Value)
                         {
                             New_sub_rule_list.RemoveAt(i);
                         }
