@@ -135,13 +135,13 @@ namespace ExSignRules
 
                     // The Tag must be a Rule_list. The "as" cast gives null for anything else, and
                     // the next line would then throw a NullReferenceException.
-                    Rule_list x = val.Tag as Rule_list;
-                    rule_cond_id = x.Rule_cond_id;
-                    sig_tbl_id = x.Sig_tb_ID;
+                    Rule_list rule = val.Tag as Rule_list;
+                    rule_cond_id = rule.Rule_cond_id;
+                    sig_tbl_id = rule.Sig_tb_ID;
 
                     // A rule is identified by the pair of its condition id and signature id. The
                     // ids are read into the query text as they are.
-                    string querys = "SELECT * FROM tblRules where tblRuleConditionsId = " + x.Rule_cond_id + " and tblSignatureId = " + x.Sig_tb_ID;
+                    string querys = "SELECT * FROM tblRules where tblRuleConditionsId = " + rule.Rule_cond_id + " and tblSignatureId = " + rule.Sig_tb_ID;
                     DataTable dt1 = Classes.database_con.Reading_table(querys);
 
 
@@ -202,8 +202,8 @@ namespace ExSignRules
                         }
                     }
 
-                    string query = "SELECT * FROM tblRuleConditions where Id = " + x.Rule_cond_id;
-                    db_rule_cond_id = x.Rule_cond_id;
+                    string query = "SELECT * FROM tblRuleConditions where Id = " + rule.Rule_cond_id;
+                    db_rule_cond_id = rule.Rule_cond_id;
                     DataTable dt = Classes.database_con.Reading_table(query);
                     int i = 0;
                     if (dt.Rows.Count > 0)
@@ -255,8 +255,8 @@ namespace ExSignRules
 
 
 
-                    string query3 = "SELECT * FROM tblSignature where Id = " + x.Sig_tb_ID;
-                    db_sig_tbl_id = x.Sig_tb_ID;
+                    string query3 = "SELECT * FROM tblSignature where Id = " + rule.Sig_tb_ID;
+                    db_sig_tbl_id = rule.Sig_tb_ID;
                     DataTable dt2 = Classes.database_con.Reading_table(query3);
                     int k = 0;
                     if (dt2.Rows.Count > 0)
@@ -348,11 +348,11 @@ namespace ExSignRules
                         rtfhtmlEditor.Document.ClearUndoBuffer();
                     }
 
-                    Rule_list x = val.Tag as Rule_list;
-                    rule_cond_id = x.Rule_cond_id;
-                    sig_tbl_id = x.Sig_tb_ID;
+                    Rule_list rule = val.Tag as Rule_list;
+                    rule_cond_id = rule.Rule_cond_id;
+                    sig_tbl_id = rule.Sig_tb_ID;
 
-                    string querys = "SELECT * FROM tblRules where tblRuleConditionsId = " + x.Rule_cond_id + " and tblSignatureId = " + x.Sig_tb_ID;
+                    string querys = "SELECT * FROM tblRules where tblRuleConditionsId = " + rule.Rule_cond_id + " and tblSignatureId = " + rule.Sig_tb_ID;
                     DataTable dt1 = Classes.database_con.Reading_table(querys);
 
 
@@ -401,8 +401,8 @@ namespace ExSignRules
                     }
 
 
-                    string query = "SELECT * FROM tblRuleConditions where Id = " + x.Rule_cond_id;
-                    db_rule_cond_id = x.Rule_cond_id;
+                    string query = "SELECT * FROM tblRuleConditions where Id = " + rule.Rule_cond_id;
+                    db_rule_cond_id = rule.Rule_cond_id;
                     DataTable dt = Classes.database_con.Reading_table(query);
                     int i = 0;
                     // As in the first branch, a rule with no conditions gets the new-condition
@@ -444,8 +444,8 @@ namespace ExSignRules
 
 
 
-                    string query3 = "SELECT * FROM tblSignature where Id = " + x.Sig_tb_ID;
-                    db_sig_tbl_id = x.Sig_tb_ID;
+                    string query3 = "SELECT * FROM tblSignature where Id = " + rule.Sig_tb_ID;
+                    db_sig_tbl_id = rule.Sig_tb_ID;
                     DataTable dt2 = Classes.database_con.Reading_table(query3);
                     int k = 0;
                     if (dt2.Rows.Count > 0)

@@ -434,8 +434,8 @@ namespace ExSignRules
                         string v = Remove_sub_rule_list[i].Value;
                         // Removal matches on the group id and all three values, so duplicate
                         // conditions in the same group are deleted together.
-                        String sql_commm = "DELETE FROM tblRuleConditions where Id = " + db_rule_cond_id + " AND Field =  '" + Sql_text(f) + "' AND Operator='" + Sql_text(o) + "' AND Value= '" + Sql_text(v) + "' ;";
-                        database_con.Insert_rule(sql_commm);
+                        String sql_comm = "DELETE FROM tblRuleConditions where Id = " + db_rule_cond_id + " AND Field =  '" + Sql_text(f) + "' AND Operator='" + Sql_text(o) + "' AND Value= '" + Sql_text(v) + "' ;";
+                        database_con.Insert_rule(sql_comm);
                         log.Warn("Rule name " + rule_name_txtbx.Text + " condition " + f + " is deleted.");
                         i++;
 
@@ -449,9 +449,9 @@ namespace ExSignRules
                         // The row is matched on the old Field, Operator and Value inside the
                         // condition group. If two conditions in the group hold identical values,
                         // this statement updates both.
-                        String sql_commm = "UPDATE tblRuleConditions SET Field = '" + Sql_text(Update_sub_rule_list[i].New_Field) + "' , Operator = '" + Sql_text(Update_sub_rule_list[i].New_Operator) + "' , Value= '" + Sql_text(Update_sub_rule_list[i].New_Value) + "' WHERE Id = '" + db_rule_cond_id + "' AND Field = '" + Sql_text(Update_sub_rule_list[i].Pre_Field) + "' AND Operator = '" + Sql_text(Update_sub_rule_list[i].Pre_Operator) + "' AND Value= '" + Sql_text(Update_sub_rule_list[i].Pre_Value) + "' ;";
+                        String sql_comm = "UPDATE tblRuleConditions SET Field = '" + Sql_text(Update_sub_rule_list[i].New_Field) + "' , Operator = '" + Sql_text(Update_sub_rule_list[i].New_Operator) + "' , Value= '" + Sql_text(Update_sub_rule_list[i].New_Value) + "' WHERE Id = '" + db_rule_cond_id + "' AND Field = '" + Sql_text(Update_sub_rule_list[i].Pre_Field) + "' AND Operator = '" + Sql_text(Update_sub_rule_list[i].Pre_Operator) + "' AND Value= '" + Sql_text(Update_sub_rule_list[i].Pre_Value) + "' ;";
                         log.Warn("Rule name " + rule_name_txtbx.Text + " condition " + Update_sub_rule_list[i].Pre_Field + " is changed.");
-                        database_con.Insert_rule(sql_commm);
+                        database_con.Insert_rule(sql_comm);
                         i++;
                     }
                 }
