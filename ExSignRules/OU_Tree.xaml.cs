@@ -54,15 +54,15 @@ namespace ExSignRules
         {
             String SubKey = "SOFTWARE\\ExSign\\";
 
-            String szRpsHost = Classes.database_con.ReadKey(SubKey, "Domain");
+            String szHost = Classes.database_con.ReadKey(SubKey, "Domain");
             String szUser = Classes.database_con.ReadKey(SubKey, "Username");
             String szPassword = DecStr(Classes.database_con.ReadKey(SubKey, "Password"), szUser);
 
             // An empty value here includes a failed decryption, since DecStr returns an empty
             // string when Decrypt throws.
-            if (szRpsHost != "" && szUser != "" && szPassword != "")
+            if (szHost != "" && szUser != "" && szPassword != "")
             {
-                if (Get_OU(szRpsHost, szUser, szPassword))
+                if (Get_OU(szHost, szUser, szPassword))
                 {
                     dc = 1;
                 }
@@ -111,21 +111,21 @@ namespace ExSignRules
         /// Builds OU_members from the naming context of the host and fills it recursively; returns
         /// false when any step throws, so a failed bind looks the same as an unreachable server.
         /// </summary>
-        private bool Get_OU(string m_szRpsHost, string m_szUser, string m_szPassword)
+        private bool Get_OU(string szHost, string szUser, string szPassword)
         {
             bool value = false;
             // Host, user and password are packed into an array in this order; Get_Child_OU reads
             // index 0 as the host, 1 as the user and 2 as the password.
-            String[] str = {
-                m_szRpsHost,
-                m_szUser,
-                m_szPassword
+            String[] credentials = {
+                szHost,
+                szUser,
+                szPassword
             };
 
             DirectoryEntry root = new DirectoryEntry(
-                string.Format("LDAP://{0}", str.GetValue(0).ToString()),
-                str.GetValue(1).ToString(),
-                str.GetValue(2).ToString(),
+                string.Format("LDAP://{0}", credentials.GetValue(0).ToString()),
+                credentials.GetValue(1).ToString(),
+                credentials.GetValue(2).ToString(),
                 AuthenticationTypes.Secure |
                 AuthenticationTypes.Signing |
                 AuthenticationTypes.Sealing);
@@ -153,7 +153,7 @@ namespace ExSignRules
                         searcher.SearchScope = SearchScope.Subtree;
 
                         // An empty parent path makes Get_Child_OU start from the host root.
-                        Get_Child_OU("", m_szRpsHost, OU_members, str);
+                        Get_Child_OU("", szHost, OU_members, credentials);
                     }
                     value = true;
                 }
@@ -169,27 +169,27 @@ namespace ExSignRules
         /// Adds each organizational unit directly under the parent as a child node, then recurses
         /// into it, one bind and one one-level search per unit.
         /// </summary>
-        private void Get_Child_OU(String Parent_OU, String m_szRpsHost, MenuItem Child_OU, String[] str)
+        private void Get_Child_OU(String Parent_OU, String szHost, MenuItem Child_OU, String[] credentials)
         {
             char delim = ',';
             string ou_dc = ",DC=";
             // This prefix is stripped from result paths, so Full_Path holds only the distinguished
             // name when the result path starts with the same host string.
-            string Pa = "LDAP://" + m_szRpsHost + "/";
+            string hostPrefix = "LDAP://" + szHost + "/";
             string ou = "OU=";
             int Start = 0;
             string szPath;
             if (Parent_OU != "")
             {
-                szPath = string.Format("{0}", Parent_OU.ToString());
+                szPath = Parent_OU;
             }
             else
             {
-                szPath = string.Format("LDAP://{0}", str.GetValue(0).ToString());
+                szPath = string.Format("LDAP://{0}", credentials.GetValue(0).ToString());
             }
             DirectoryEntry root = new DirectoryEntry(szPath,
-                            str.GetValue(1).ToString(),
-                            str.GetValue(2).ToString(),
+                            credentials.GetValue(1).ToString(),
+                            credentials.GetValue(2).ToString(),
                             AuthenticationTypes.Secure |
                             AuthenticationTypes.Signing |
                             AuthenticationTypes.Sealing);
@@ -203,13 +203,13 @@ namespace ExSignRules
                 {
                     foreach (SearchResult result in results)
                     {
-                        string S = result.Path.Replace(Pa, string.Empty).Replace(ou, string.Empty);
+                        string ouPath = result.Path.Replace(hostPrefix, string.Empty).Replace(ou, string.Empty);
                         // If ",DC=" is not found, IndexOf returns -1 and Substring throws; the
                         // exception ends the walk and Get_OU returns false.
-                        int Lgth = S.IndexOf(ou_dc, StringComparison.Ordinal);
-                        string NewValue = S.Substring(Start, Lgth).Split(delim)[0];
+                        int Lgth = ouPath.IndexOf(ou_dc, StringComparison.Ordinal);
+                        string NewValue = ouPath.Substring(Start, Lgth).Split(delim)[0];
 
-                        string Fpath = result.Path.Replace(Pa, string.Empty);
+                        string Fpath = result.Path.Replace(hostPrefix, string.Empty);
 
                         MenuItem newchildMenu = new MenuItem
                         {
@@ -220,7 +220,7 @@ namespace ExSignRules
 
                         Child_OU.Items.Add(newchildMenu);
 
-                        Get_Child_OU(result.Path, m_szRpsHost, newchildMenu, str);
+                        Get_Child_OU(result.Path, szHost, newchildMenu, credentials);
                     }
                     return;
                 }
