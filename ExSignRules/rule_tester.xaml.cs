@@ -26,9 +26,8 @@ namespace ExSignRules
             htmlEditor.hidetoolbar();
             rtfhtmlEditor.hidetoolbar();
 
-            string ss_qryString;
             //Loading previously save value from DB
-            ss_qryString = "SELECT * FROM tblRuletest ";
+            string ss_qryString = "SELECT * FROM tblRuletest ";
 
             System.Data.DataTable dt = Classes.database_con.Reading_table(ss_qryString);
             // The last row is used, although the save in BtnTest_Click updates only the row with
@@ -81,40 +80,40 @@ namespace ExSignRules
             // A cleared time picker tests at the current time, the picker's starting value.
             DateTime TestingTime = Convert.ToDateTime((timepicker.Value ?? DateTime.Now).ToString());
 
-            Mail mi = new Mail();
-            var strList = new List<string>();
+            Mail mail = new Mail();
+            var recipients = new List<string>();
 
 
-            strList.Add(txtTo.Text);
+            recipients.Add(txtTo.Text);
 
-            mi.Testing = true;
+            mail.Testing = true;
 
             // This value is overwritten before the first serialization and never sent.
-            mi.SignatureType = 3;
-            mi.Sender = txtfrom.Text;
-            mi.Recipient = strList;
-            mi.Subject = txtSubject.Text;
-            mi.Body = txtContent.Text;
-            mi.MessageType = msg_type;
-            mi.Timings = TestingTime;
+            mail.SignatureType = 3;
+            mail.Sender = txtfrom.Text;
+            mail.Recipient = recipients;
+            mail.Subject = txtSubject.Text;
+            mail.Body = txtContent.Text;
+            mail.MessageType = msg_type;
+            mail.Timings = TestingTime;
 
-            ExSign ex = new ExSign();
+            ExSign exSign = new ExSign();
 
             // The results of 0, 1 and 2 are used as plain text, HTML and RTF; the RTF result is
             // still shown in an HTML editor.
-            mi.SignatureType = 0;
+            mail.SignatureType = 0;
 
-            string DateTimeString = JsonConvert.SerializeObject(mi);
-            var repoItem = JsonConvert.DeserializeObject<SigEx>(ex.SignatureEx(DateTimeString));
+            string mailJson = JsonConvert.SerializeObject(mail);
+            var txtResult = JsonConvert.DeserializeObject<SigEx>(exSign.SignatureEx(mailJson));
 
 
-            mi.SignatureType = 1;
-            DateTimeString = JsonConvert.SerializeObject(mi);
-            var repoItem2 = JsonConvert.DeserializeObject<SigEx>(ex.SignatureEx(DateTimeString));
+            mail.SignatureType = 1;
+            mailJson = JsonConvert.SerializeObject(mail);
+            var htmlResult = JsonConvert.DeserializeObject<SigEx>(exSign.SignatureEx(mailJson));
 
-            mi.SignatureType = 2;
-            DateTimeString = JsonConvert.SerializeObject(mi);
-            var repoItem3 = JsonConvert.DeserializeObject<SigEx>(ex.SignatureEx(DateTimeString));
+            mail.SignatureType = 2;
+            mailJson = JsonConvert.SerializeObject(mail);
+            var rtfResult = JsonConvert.DeserializeObject<SigEx>(exSign.SignatureEx(mailJson));
             
 
             // The verbatim "\Temp\ " is trimmed to "\Temp\" so that the path ends in a backslash,
@@ -123,11 +122,11 @@ namespace ExSignRules
 
             // Turns cid: image references into local file paths so the editor can show embedded
             // images from the install Temp folder.
-            string html_sig = repoItem2.Signature.Replace("cid:", tempPath);
-            string rtf_sig = repoItem3.Signature.Replace("cid:", tempPath);
-            string html = html_sig + repoItem2.Disclaimer;
-            string rtf = rtf_sig + repoItem3.Disclaimer;
-            string txt = repoItem.Signature + repoItem.Disclaimer;
+            string html_sig = htmlResult.Signature.Replace("cid:", tempPath);
+            string rtf_sig = rtfResult.Signature.Replace("cid:", tempPath);
+            string html = html_sig + htmlResult.Disclaimer;
+            string rtf = rtf_sig + rtfResult.Disclaimer;
+            string txt = txtResult.Signature + txtResult.Disclaimer;
 
 
 
