@@ -48,7 +48,7 @@ namespace ExSignRules
 
             base.OnStartup(e);
 
-            /* If the sent DB table does not exist, call the CreateSentDb() fucntion*/
+            /* If the sent DB table does not exist, call the CreateSentDb() function*/
             DataTable dt = new DataTable();
             // The loop body runs at most once, because both paths break. A null result is taken to
             // mean the table is missing, and the table is then created.
@@ -63,7 +63,7 @@ namespace ExSignRules
                 break;
             }
 
-            /* If the Template DB table does not exist, call the CreateTemplateDb() fucntion*/
+            /* If the Template DB table does not exist, call the CreateTemplateDb() function*/
             DataTable dtt = new DataTable();
             while (dtt != null)
             {
@@ -76,7 +76,7 @@ namespace ExSignRules
                 break;
             }
 
-            /* If the Sent Mailboxes DB table does not exist, call the CreateSentMailboxesDb() fucntion*/
+            /* If the Sent Mailboxes DB table does not exist, call the CreateSentMailboxesDb() function*/
             DataTable dtsent = new DataTable();
             while (dtsent != null)
             {
@@ -89,7 +89,7 @@ namespace ExSignRules
                 break;
             }
 
-            /* If the OU operators do not exist, call the Add_OU_Operator() fucntion*/
+            /* If the OU operators do not exist, call the Add_OU_Operator() function*/
             DataTable dtou = new DataTable();
             while (dtou != null)
             {
@@ -104,7 +104,7 @@ namespace ExSignRules
                 break;
             }
 
-            /* If the In Department does not exist, call the Add_DEp_Operator() fucntion*/
+            /* If the In Department does not exist, call the Add_Dep_Operator() function*/
             DataTable dtdep = new DataTable();
             while (dtdep != null)
             {

@@ -71,7 +71,7 @@ namespace ExSignRules
                     // leaves the path empty.
                     if (dtvalue.Rows[count][4].ToString() == "True")
                     {
-                        path = "Resources/Images/enable.png"; ;
+                        path = "Resources/Images/enable.png";
                     }
                     else if (dtvalue.Rows[count][4].ToString() == "False")
                     {
@@ -141,7 +141,7 @@ namespace ExSignRules
                 // RuleName, RuleDescription, Enable, StopProcessing and Type in that order.
                 if (dt.Rows[count][2].ToString() == "True")
                 {
-                    path = "Resources/Images/enable.png"; ;
+                    path = "Resources/Images/enable.png";
                 }
                 else if (dt.Rows[count][2].ToString() == "False")
                 {

@@ -66,27 +66,27 @@ namespace ExSignRules
         if (domain_txtbx.Text == "")
         {
           domain_txtbx.BorderBrush = Brushes.Red;
-          domain_txtbx.BorderThickness = new Thickness(1, 1, 1, 1); ;
+          domain_txtbx.BorderThickness = new Thickness(1, 1, 1, 1);
           // Each empty field starts its own three-second timer, but any tick resets all three
           // borders, so the first timer to fire clears every red outline.
-          DispatcherTimer dispatcherTimer3 = new DispatcherTimer();
-          dispatcherTimer3.Tick += new EventHandler(dispatcherTimer_Tick);
-          dispatcherTimer3.Interval = new TimeSpan(0, 0, 3);
-          dispatcherTimer3.Start();
+          DispatcherTimer dispatcherTimer = new DispatcherTimer();
+          dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
+          dispatcherTimer.Interval = new TimeSpan(0, 0, 3);
+          dispatcherTimer.Start();
         }
         if (user_txtbx.Text == "")
         {
           user_txtbx.BorderBrush = Brushes.Red;
-          user_txtbx.BorderThickness = new Thickness(1, 1, 1, 1); ;
-          DispatcherTimer dispatcherTimer2 = new DispatcherTimer();
-          dispatcherTimer2.Tick += new EventHandler(dispatcherTimer_Tick);
-          dispatcherTimer2.Interval = new TimeSpan(0, 0, 3);
-          dispatcherTimer2.Start();
+          user_txtbx.BorderThickness = new Thickness(1, 1, 1, 1);
+          DispatcherTimer dispatcherTimer = new DispatcherTimer();
+          dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
+          dispatcherTimer.Interval = new TimeSpan(0, 0, 3);
+          dispatcherTimer.Start();
         }
         if (pass_txtbx.Password == "")
         {
           pass_txtbx.BorderBrush = Brushes.Red;
-          pass_txtbx.BorderThickness = new Thickness(1, 1, 1, 1); ;
+          pass_txtbx.BorderThickness = new Thickness(1, 1, 1, 1);
           DispatcherTimer dispatcherTimer = new DispatcherTimer();
           dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
           dispatcherTimer.Interval = new TimeSpan(0, 0, 3);
@@ -105,15 +105,13 @@ namespace ExSignRules
       {
         timer.Stop();
       }
-      domain_txtbx.BorderThickness = new Thickness(1, 1, 1, 1); ;
-      SolidColorBrush colr_brush_1 = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFABADB3"));
-      domain_txtbx.BorderBrush = colr_brush_1;
-      user_txtbx.BorderThickness = new Thickness(1, 1, 1, 1); ;
-      SolidColorBrush colr_brush_2 = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFABADB3"));
-      user_txtbx.BorderBrush = colr_brush_1;
-      pass_txtbx.BorderThickness = new Thickness(1, 1, 1, 1); ;
-      SolidColorBrush colr_brush_3 = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFABADB3"));
-      pass_txtbx.BorderBrush = colr_brush_1;
+      domain_txtbx.BorderThickness = new Thickness(1, 1, 1, 1);
+      SolidColorBrush colr_brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFABADB3"));
+      domain_txtbx.BorderBrush = colr_brush;
+      user_txtbx.BorderThickness = new Thickness(1, 1, 1, 1);
+      user_txtbx.BorderBrush = colr_brush;
+      pass_txtbx.BorderThickness = new Thickness(1, 1, 1, 1);
+      pass_txtbx.BorderBrush = colr_brush;
     }
 
     private void Input_txtbx()
