@@ -34,12 +34,12 @@ namespace ExSignRules
             // so DisplayMemberPath and the DataRowView reads below find the text at index 0.
             for (int i = 0; i < dt_field.Rows.Count; i++)
             {
-                string emp = dt_field.Rows[i][0].ToString();
-                dt.Rows.Add(emp);
+                string name = dt_field.Rows[i][0].ToString();
+                dt.Rows.Add(name);
             }
-            Binding b1 = new Binding();
-            b1.Source = dt;
-            combobox.SetBinding(ComboBox.ItemsSourceProperty, b1);
+            Binding bind = new Binding();
+            bind.Source = dt;
+            combobox.SetBinding(ComboBox.ItemsSourceProperty, bind);
             combobox.DisplayMemberPath = "Name";
 
             /*To display the selected operator on the combobox*/
@@ -124,9 +124,9 @@ namespace ExSignRules
             rmvBtn.Name = "Rmv_rule_Btn" + number_of_rule.ToString();
             SolidColorBrush red = new SolidColorBrush(Color.FromRgb(209, 26, 42));
             rmvBtn.Background = red;
-            BitmapImage bi3 = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
+            BitmapImage cross_img = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
             Image img = new Image();
-            img.Source = bi3;
+            img.Source = cross_img;
             img.Stretch = System.Windows.Media.Stretch.Fill;
             rmvBtn.Content = img;
             rmvBtn.Foreground = Brushes.Red;
@@ -153,12 +153,12 @@ namespace ExSignRules
             DataTable dt_field = Classes.database_con.Reading_table(sql);
             for (int i = 0; i < dt_field.Rows.Count; i++)
             {
-                string emp = dt_field.Rows[i][0].ToString();
-                dt.Rows.Add(emp);
+                string name = dt_field.Rows[i][0].ToString();
+                dt.Rows.Add(name);
             }
-            Binding b1 = new Binding();
-            b1.Source = dt;
-            combobox.SetBinding(ComboBox.ItemsSourceProperty, b1);
+            Binding bind = new Binding();
+            bind.Source = dt;
+            combobox.SetBinding(ComboBox.ItemsSourceProperty, bind);
             combobox.DisplayMemberPath = "Name";
             for (int i = 0; i < combobox.Items.Count; i++)
             {
@@ -307,9 +307,9 @@ namespace ExSignRules
                 SolidColorBrush red = new SolidColorBrush(Color.FromRgb(209, 26, 42));
 
                 rmvBtn.Background = red;
-                BitmapImage bi3 = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
+                BitmapImage cross_img = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
                 Image img = new Image();
-                img.Source = bi3;
+                img.Source = cross_img;
                 img.Stretch = System.Windows.Media.Stretch.Fill;
                 rmvBtn.Content = img;
                 rmvBtn.Foreground = Brushes.Red;
@@ -338,9 +338,9 @@ namespace ExSignRules
             SolidColorBrush red = new SolidColorBrush(Color.FromRgb(209, 26, 42));
 
             rmvBtn.Background = red;
-            BitmapImage bi3 = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
+            BitmapImage cross_img = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
             Image img = new Image();
-            img.Source = bi3;
+            img.Source = cross_img;
             img.Stretch = System.Windows.Media.Stretch.Fill;
             rmvBtn.Content = img;
             rmvBtn.Width = 20;
@@ -355,8 +355,8 @@ namespace ExSignRules
         /*Function to add field combobox in condition block*/
         public ComboBox Add_sub_rule_fld(Canvas canvas)
         {
-            ComboBox combobox1 = new ComboBox();
-            combobox1.Name = "Field" + number_of_rule.ToString(); 
+            ComboBox combobox = new ComboBox();
+            combobox.Name = "Field" + number_of_rule.ToString(); 
             // A database failure is shown in a message box and leaves an empty field box, which is
             // still placed on the canvas.
             try
@@ -367,27 +367,27 @@ namespace ExSignRules
                 DataTable dt_field = Classes.database_con.Reading_table(sql); //function using to make db connection and read a table
                 for (int i = 0; i < dt_field.Rows.Count; i++)
                 {
-                    string emp = dt_field.Rows[i][0].ToString();
-                    dt.Rows.Add(emp);
+                    string name = dt_field.Rows[i][0].ToString();
+                    dt.Rows.Add(name);
                 }
-                Binding b1 = new Binding();
-                b1.Source = dt;
-                combobox1.SetBinding(ComboBox.ItemsSourceProperty, b1);
+                Binding bind = new Binding();
+                bind.Source = dt;
+                combobox.SetBinding(ComboBox.ItemsSourceProperty, bind);
                 
             }
             catch (Exception ex)
             {
                 System.Windows.MessageBox.Show(ex.ToString());
             }
-            combobox1.DisplayMemberPath = "Name";
-            combobox1.AddHandler(Selector.SelectionChangedEvent, new SelectionChangedEventHandler(this.dynamic_fld_slct_chng));
-            combobox1.Width = 130;
-            combobox1.Height = 24;
-            combobox1.VerticalContentAlignment = VerticalAlignment.Center;
-            canvas.Children.Add(combobox1);    //// Add the combobox1 in the canvas
-            Canvas.SetLeft(combobox1, 10);     //// Position of field combobox
-            Canvas.SetTop(combobox1, canvas_top); //// Position of field combobox 
-            return combobox1;
+            combobox.DisplayMemberPath = "Name";
+            combobox.AddHandler(Selector.SelectionChangedEvent, new SelectionChangedEventHandler(this.dynamic_fld_slct_chng));
+            combobox.Width = 130;
+            combobox.Height = 24;
+            combobox.VerticalContentAlignment = VerticalAlignment.Center;
+            canvas.Children.Add(combobox);    //// Add the combobox in the canvas
+            Canvas.SetLeft(combobox, 10);     //// Position of field combobox
+            Canvas.SetTop(combobox, canvas_top); //// Position of field combobox 
+            return combobox;
         }
 
         /*Function to add Operators combobox in condition block*/
@@ -401,12 +401,12 @@ namespace ExSignRules
             DataTable dt_field = Classes.database_con.Reading_table(sql); //function using to make db connection and read a table
             for (int i = 0; i < dt_field.Rows.Count; i++)
             {
-                string emp = dt_field.Rows[i][0].ToString();
-                dt.Rows.Add(emp);
+                string name = dt_field.Rows[i][0].ToString();
+                dt.Rows.Add(name);
             }
-            Binding b1 = new Binding();
-            b1.Source = dt;
-            combobox.SetBinding(ComboBox.ItemsSourceProperty, b1);
+            Binding bind = new Binding();
+            bind.Source = dt;
+            combobox.SetBinding(ComboBox.ItemsSourceProperty, bind);
             combobox.DisplayMemberPath = "Name";
             combobox.Width = 140;
             combobox.Height = 24;
@@ -422,13 +422,13 @@ namespace ExSignRules
             textbox.Width = 340;
             textbox.VerticalContentAlignment = VerticalAlignment.Center;
             cond_canvas.Children.Add(textbox);
-            ComboBox combobox1 = UIHelper.FindChild<ComboBox>(cond_canvas, "Field" + sub_rule_num.ToString());
+            ComboBox field_combobox = UIHelper.FindChild<ComboBox>(cond_canvas, "Field" + sub_rule_num.ToString());
             string selected_field_val = "";
             // A field box with nothing selected yet gives an empty field value, so the value box
             // is kept.
-            if (combobox1.SelectedValue != null)
+            if (field_combobox.SelectedValue != null)
             {
-                selected_field_val = (combobox1.SelectedValue as DataRowView).Row.ItemArray.GetValue(0).ToString();  //Get the value of field slected
+                selected_field_val = (field_combobox.SelectedValue as DataRowView).Row.ItemArray.GetValue(0).ToString();  //Get the value of field slected
             }
             //If selected field is "Message Type" or "Message Direction" then set diabled behaviour for Textbox
             if (selected_field_val == "Message Type" || selected_field_val == "Message Direction")
@@ -462,12 +462,12 @@ namespace ExSignRules
 
             for (int i = 0; i < dt_field.Rows.Count; i++)
             {
-                string emp = dt_field.Rows[i][0].ToString();
-                dt.Rows.Add(emp);
+                string name = dt_field.Rows[i][0].ToString();
+                dt.Rows.Add(name);
             }
-            Binding b1 = new Binding();
-            b1.Source = dt;
-            combobox.SetBinding(ComboBox.ItemsSourceProperty, b1);
+            Binding bind = new Binding();
+            bind.Source = dt;
+            combobox.SetBinding(ComboBox.ItemsSourceProperty, bind);
             combobox.DisplayMemberPath = "Name";
             combobox.Width = 140;
             combobox.Height = 24;
