@@ -141,8 +141,8 @@ namespace ExSignRules
 
                     // A rule is identified by the pair of its condition id and signature id. The
                     // ids are read into the query text as they are.
-                    string querys = "SELECT * FROM tblRules where tblRuleConditionsId = " + rule.Rule_cond_id + " and tblSignatureId = " + rule.Sig_tb_ID;
-                    DataTable dt1 = Classes.database_con.Reading_table(querys);
+                    string rule_query = "SELECT * FROM tblRules where tblRuleConditionsId = " + rule.Rule_cond_id + " and tblSignatureId = " + rule.Sig_tb_ID;
+                    DataTable dt1 = Classes.database_con.Reading_table(rule_query);
 
 
                     int ij;
@@ -255,9 +255,9 @@ namespace ExSignRules
 
 
 
-                    string query3 = "SELECT * FROM tblSignature where Id = " + rule.Sig_tb_ID;
+                    string sig_query = "SELECT * FROM tblSignature where Id = " + rule.Sig_tb_ID;
                     db_sig_tbl_id = rule.Sig_tb_ID;
-                    DataTable dt2 = Classes.database_con.Reading_table(query3);
+                    DataTable dt2 = Classes.database_con.Reading_table(sig_query);
                     int k = 0;
                     if (dt2.Rows.Count > 0)
                     {
@@ -281,8 +281,8 @@ namespace ExSignRules
             }
             else if (somethingchanged && prechkd != (CheckBox)sender)
             {
-                MessageBoxResult r1 = MessageBox.Show("Changes are not saved yet. Are you sure you want to continue?", "Warning", MessageBoxButton.YesNo);
-                if (r1 == MessageBoxResult.Yes)
+                MessageBoxResult result = MessageBox.Show("Changes are not saved yet. Are you sure you want to continue?", "Warning", MessageBoxButton.YesNo);
+                if (result == MessageBoxResult.Yes)
                 {
                     Copy_rule.Visibility = Visibility.Visible;
                     Dashboard_grid.Visibility = Visibility.Collapsed;
@@ -352,8 +352,8 @@ namespace ExSignRules
                     rule_cond_id = rule.Rule_cond_id;
                     sig_tbl_id = rule.Sig_tb_ID;
 
-                    string querys = "SELECT * FROM tblRules where tblRuleConditionsId = " + rule.Rule_cond_id + " and tblSignatureId = " + rule.Sig_tb_ID;
-                    DataTable dt1 = Classes.database_con.Reading_table(querys);
+                    string rule_query = "SELECT * FROM tblRules where tblRuleConditionsId = " + rule.Rule_cond_id + " and tblSignatureId = " + rule.Sig_tb_ID;
+                    DataTable dt1 = Classes.database_con.Reading_table(rule_query);
 
 
                     int ij;
@@ -444,9 +444,9 @@ namespace ExSignRules
 
 
 
-                    string query3 = "SELECT * FROM tblSignature where Id = " + rule.Sig_tb_ID;
+                    string sig_query = "SELECT * FROM tblSignature where Id = " + rule.Sig_tb_ID;
                     db_sig_tbl_id = rule.Sig_tb_ID;
-                    DataTable dt2 = Classes.database_con.Reading_table(query3);
+                    DataTable dt2 = Classes.database_con.Reading_table(sig_query);
                     int k = 0;
                     if (dt2.Rows.Count > 0)
                     {
@@ -464,7 +464,7 @@ namespace ExSignRules
                         }
                     }
                 }
-                else if (r1 == MessageBoxResult.No)
+                else if (result == MessageBoxResult.No)
                 {
                     prechkd.IsChecked = true;
                 }
@@ -544,12 +544,12 @@ namespace ExSignRules
             {
                 for (j = 0; j < dt1.Rows.Count; j++)
                 {
-                    string rule_ID = dt1.Rows[j][0].ToString();
+                    string rulename = dt1.Rows[j][0].ToString();
                     string tbl_sig_ID = dt1.Rows[j][1].ToString();
                     string tbl_rule_cond_ID = dt1.Rows[j][2].ToString();
                     // Column 6 is stored as Rule_priority. The priority swap code reads it back
                     // from there.
-                    string enable_rule = dt1.Rows[j][6].ToString();
+                    string priority_num = dt1.Rows[j][6].ToString();
                     string rule_type = dt1.Rows[j][12].ToString();
 
                     String imgpath = "";
@@ -574,21 +574,21 @@ namespace ExSignRules
 
                             if (dt.Rows[k][0].ToString() == tbl_rule_cond_ID)
                             {
-                                Rule_listbox_list.Add(new Rule_list { Rule_Name = rule_ID, Sig_tb_ID = tbl_sig_ID, Rule_cond_id = tbl_rule_cond_ID, Source_path = imgpath, Rule_priority = enable_rule, Type = rule_type });
+                                Rule_listbox_list.Add(new Rule_list { Rule_Name = rulename, Sig_tb_ID = tbl_sig_ID, Rule_cond_id = tbl_rule_cond_ID, Source_path = imgpath, Rule_priority = priority_num, Type = rule_type });
                             }
                         }
                     }
 
                     else
                     {
-                        rule_ID = "No record found in search.";
+                        rulename = "No record found in search.";
                         tbl_sig_ID = "No rule exists right now.";
                         tbl_rule_cond_ID = "No rule exists right now.";
-                        enable_rule = "0";
+                        priority_num = "0";
                         imgpath = "No rule exists right now.";
                         rule_type = "";
                         tab_control.Visibility = Visibility.Collapsed;
-                        Rule_listbox_list.Add(new Rule_list { Rule_Name = rule_ID, Sig_tb_ID = tbl_sig_ID, Rule_cond_id = tbl_rule_cond_ID, Source_path = imgpath, Rule_priority = enable_rule, Type = rule_type });
+                        Rule_listbox_list.Add(new Rule_list { Rule_Name = rulename, Sig_tb_ID = tbl_sig_ID, Rule_cond_id = tbl_rule_cond_ID, Source_path = imgpath, Rule_priority = priority_num, Type = rule_type });
                         break;
                     }
                 }
@@ -697,9 +697,9 @@ namespace ExSignRules
                     SolidColorBrush bt = new SolidColorBrush(Color.FromRgb(209, 26, 42));
                     button.Background = bt;
 
-                    BitmapImage logo = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
+                    BitmapImage cross_img = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
                     Image img = new Image();
-                    img.Source = logo;
+                    img.Source = cross_img;
                     img.Stretch = Stretch.Fill;
                     button.Content = img;
                     // This path makes the remove button 110 by 22, while the other path uses 20 by
@@ -777,9 +777,9 @@ namespace ExSignRules
                 SolidColorBrush bt = new SolidColorBrush(Color.FromRgb(209, 26, 42));
                 button.Background = bt;
 
-                BitmapImage logo = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
+                BitmapImage cross_img = new BitmapImage(new Uri("Resources/Images/cross-24x24.png", UriKind.Relative));
                 Image img = new Image();
-                img.Source = logo;
+                img.Source = cross_img;
                 img.Stretch = Stretch.Fill;
                 button.Content = img;
                 button.Width = 20;
@@ -837,11 +837,11 @@ namespace ExSignRules
                 main_tab_index = tab_control.SelectedIndex;
 
                 int priority_num1, priority_num2;
-                Rule_list x = prechkd.Tag as Rule_list;
+                Rule_list rule = prechkd.Tag as Rule_list;
                 // Rule_priority holds column 6 as text. Convert.ToInt32 throws if it is not a
                 // whole number, and gives 0 for null.
-                priority_num1 = Convert.ToInt32(x.Rule_priority);
-                string cond_id1 = x.Rule_cond_id;
+                priority_num1 = Convert.ToInt32(rule.Rule_priority);
+                string cond_id1 = rule.Rule_cond_id;
 
                 for (int i = 0; i < Rule_listbox_list.Count; i++)
                 {
@@ -856,8 +856,8 @@ namespace ExSignRules
                             string cond_id2 = Rule_listbox_list[i + 1].Rule_cond_id;
                             // The Tag is updated first, so that after the refresh the same rule
                             // can be moved again by its new priority.
-                            x.Rule_priority = priority_num2.ToString();
-                            prechkd.Tag = x;
+                            rule.Rule_priority = priority_num2.ToString();
+                            prechkd.Tag = rule;
 
                             // Each UPDATE is limited to both the condition id and the old
                             // priority. Both old values are captured before either write, so the
@@ -888,9 +888,9 @@ namespace ExSignRules
                 main_tab_index = tab_control.SelectedIndex;
 
                 int priority_num1, priority_num2;
-                Rule_list x = prechkd.Tag as Rule_list;
-                priority_num1 = Convert.ToInt32(x.Rule_priority);
-                string cond_id1 = x.Rule_cond_id;
+                Rule_list rule = prechkd.Tag as Rule_list;
+                priority_num1 = Convert.ToInt32(rule.Rule_priority);
+                string cond_id1 = rule.Rule_cond_id;
 
                 for (int i = 0; i < Rule_listbox_list.Count; i++)
                 {
@@ -900,8 +900,8 @@ namespace ExSignRules
                         {
                             priority_num2 = Convert.ToInt32(Rule_listbox_list[i - 1].Rule_priority);
                             string cond_id2 = Rule_listbox_list[i - 1].Rule_cond_id;
-                            x.Rule_priority = priority_num2.ToString();
-                            prechkd.Tag = x;
+                            rule.Rule_priority = priority_num2.ToString();
+                            prechkd.Tag = rule;
 
                             Classes.database_con.Insert_rule("UPDATE tblRules SET Priority = '" + priority_num2.ToString() + "' WHERE tblRuleConditionsId = '" + cond_id1 + "' AND Priority = '" + priority_num1.ToString() + "' ;");
                             Classes.database_con.Insert_rule("UPDATE tblRules SET Priority = '" + priority_num1.ToString() + "' WHERE tblRuleConditionsId = '" + cond_id2 + "' AND Priority = '" + priority_num2.ToString() + "' ;");
