@@ -218,8 +218,8 @@ namespace ExSignRules
                     string o = New_sub_rule_list[j].Operator;
                     string v = New_sub_rule_list[j].Value;
                     
-                    String rulepush1 = "INSERT INTO tblRuleConditions ( Id, Field, Operator, Value) VALUES (" + inserid.ToString() + " , '" + Sql_text(f) + "' , '" + Sql_text(o) + "' , '" + Sql_text(v) + "' );";
-                    database_con.Insert_rule(rulepush1);
+                    String condpush = "INSERT INTO tblRuleConditions ( Id, Field, Operator, Value) VALUES (" + inserid.ToString() + " , '" + Sql_text(f) + "' , '" + Sql_text(o) + "' , '" + Sql_text(v) + "' );";
+                    database_con.Insert_rule(condpush);
                     j++;
                 }
 
